@@ -3,7 +3,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using KydlCore.Common;
-using KydlCore.GuiUtils;
 using UnityEngine;
 using ValheimDiscordRelay.Core;
 using ValheimDiscordRelay.Server;

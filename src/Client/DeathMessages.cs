@@ -1,5 +1,5 @@
 using System;
-using FensaroCore.Common;
+using KydlCore.Common;
 using ValheimDiscordRelay.Core;
 
 namespace ValheimDiscordRelay.Client {
@@ -15,8 +15,7 @@ namespace ValheimDiscordRelay.Client {
             // message string is only built while logging is on.
             if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.QuoteKindOf", 2.0, $"DeathCauseNames.QuoteKindOf(type={type})");
             // Only world hazards with a dedicated quote bundle are mapped here. Drowning and Water
-            // share Swimming, and Ballista maps to the Catapult kind, which matches the "Catapult"
-            // label in EnvironmentalCauseName. All other types return null, including the ten that
+            // share Swimming. All other types return null, including the ten that
             // ResolveEnvironmentalDeath phrases through DescribeCause.
             switch (type) {
                 case HitData.HitType.Tree: {
@@ -54,7 +53,7 @@ namespace ValheimDiscordRelay.Client {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.QuoteKindOf:411", 2.0, $"DeathCauseNames.QuoteKindOf: returns {zz_r} (line 411)");
                     return zz_r;
                 }
-                case HitData.HitType.Ballista: {
+                case HitData.HitType.Catapult: {
                     var zz_r = DeathQuoteKind.Catapult;
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.QuoteKindOf:412", 2.0, $"DeathCauseNames.QuoteKindOf: returns {zz_r} (line 412)");
                     return zz_r;
@@ -70,7 +69,7 @@ namespace ValheimDiscordRelay.Client {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.QuoteKindOf:416", 2.0, $"DeathCauseNames.QuoteKindOf: returns {zz_r} (line 416)");
                     return zz_r;
                 }
-                case HitData.HitType.AshlandsSea: {
+                case HitData.HitType.AshlandsOcean: {
                     var zz_r = DeathQuoteKind.AshlandsSea;
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.QuoteKindOf:417", 2.0, $"DeathCauseNames.QuoteKindOf: returns {zz_r} (line 417)");
                     return zz_r;
@@ -114,12 +113,12 @@ namespace ValheimDiscordRelay.Client {
                 case HitData.HitType.Fall:
                 case HitData.HitType.Burning:
                 case HitData.HitType.Freezing:
-                case HitData.HitType.Poison:
+                case HitData.HitType.Poisoned:
                 case HitData.HitType.Smoke:
                 case HitData.HitType.EdgeOfWorld:
                 case HitData.HitType.Self:
-                case HitData.HitType.SurtlingCore:
-                case HitData.HitType.Lava:
+                case HitData.HitType.CinderFire:
+                case HitData.HitType.AshlandsLava:
                 case HitData.HitType.Incinerator:
                     break;
                 default: {
@@ -156,7 +155,7 @@ namespace ValheimDiscordRelay.Client {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.EnvironmentalCauseName:464", 2.0, $"DeathCauseNames.EnvironmentalCauseName: returns \"Freezing\" (line 464) - inputs (type={type})");
                     return "Freezing";
                 }
-                case HitData.HitType.Poison: {
+                case HitData.HitType.Poisoned: {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.EnvironmentalCauseName:465", 2.0, $"DeathCauseNames.EnvironmentalCauseName: returns \"Poison\" (line 465) - inputs (type={type})");
                     return "Poison";
                 }
@@ -172,15 +171,15 @@ namespace ValheimDiscordRelay.Client {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.EnvironmentalCauseName:468", 2.0, $"DeathCauseNames.EnvironmentalCauseName: returns \"Edge of the world\" (line 468) - inputs (type={type})");
                     return "Edge of the world";
                 }
-                case HitData.HitType.SurtlingCore: {
+                case HitData.HitType.CinderFire: {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.EnvironmentalCauseName:469", 2.0, $"DeathCauseNames.EnvironmentalCauseName: returns \"Cinder fire\" (line 469) - inputs (type={type})");
                     return "Cinder fire";
                 }
-                case HitData.HitType.AshlandsSea: {
+                case HitData.HitType.AshlandsOcean: {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.EnvironmentalCauseName:470", 2.0, $"DeathCauseNames.EnvironmentalCauseName: returns \"Ashlands ocean\" (line 470) - inputs (type={type})");
                     return "Ashlands ocean";
                 }
-                case HitData.HitType.Lava: {
+                case HitData.HitType.AshlandsLava: {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.EnvironmentalCauseName:471", 2.0, $"DeathCauseNames.EnvironmentalCauseName: returns \"Lava\" (line 471) - inputs (type={type})");
                     return "Lava";
                 }
@@ -224,7 +223,7 @@ namespace ValheimDiscordRelay.Client {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.EnvironmentalCauseName:481", 2.0, $"DeathCauseNames.EnvironmentalCauseName: returns \"Turret\" (line 481) - inputs (type={type})");
                     return "Turret";
                 }
-                case HitData.HitType.Ballista: {
+                case HitData.HitType.Catapult: {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.EnvironmentalCauseName:482", 2.0, $"DeathCauseNames.EnvironmentalCauseName: returns \"Catapult\" (line 482) - inputs (type={type})");
                     return "Catapult";
                 }
@@ -256,7 +255,7 @@ namespace ValheimDiscordRelay.Client {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.DescribeCause:498", 2.0, $"DeathCauseNames.DescribeCause: returns \"freezing\" (line 498) - inputs (type={type})");
                     return "freezing";
                 }
-                case HitData.HitType.Poison: {
+                case HitData.HitType.Poisoned: {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.DescribeCause:499", 2.0, $"DeathCauseNames.DescribeCause: returns \"poisoning\" (line 499) - inputs (type={type})");
                     return "poisoning";
                 }
@@ -268,11 +267,11 @@ namespace ValheimDiscordRelay.Client {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.DescribeCause:501", 2.0, $"DeathCauseNames.DescribeCause: returns \"the edge of the world\" (line 501) - inputs (type={type})");
                     return "the edge of the world";
                 }
-                case HitData.HitType.SurtlingCore: {
+                case HitData.HitType.CinderFire: {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.DescribeCause:502", 2.0, $"DeathCauseNames.DescribeCause: returns \"cinder fire\" (line 502) - inputs (type={type})");
                     return "cinder fire";
                 }
-                case HitData.HitType.Lava: {
+                case HitData.HitType.AshlandsLava: {
                     if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.DescribeCause:503", 2.0, $"DeathCauseNames.DescribeCause: returns \"taking a dip in lava\" (line 503) - inputs (type={type})");
                     return "taking a dip in lava";
                 }

@@ -29,10 +29,10 @@ namespace ValheimDiscordRelay.Client
             // last call, get saved as the user's own choice, and the HUD would stay hidden after
             // the next Restore.
             Restore();
-            if (mode == ScreenshotMode.Off)
+            if (mode == ScreenshotMode.Normal)
             {
                 if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ScreenshotSceneHider.Apply:50", 2.0, $"ScreenshotSceneHider.Apply: returns true (line 50) - inputs (mode={mode})");
-                // Off counts as success once the previous state is back.
+                // Normal counts as success once the previous state is back.
                 return true;
             }
 

@@ -64,6 +64,29 @@ namespace ValheimDiscordRelay.Core
             return true;
         }
 
+        /// <summary>
+        /// One trace line, in four forms: (message), (format, args), (key, message) and
+        /// (key, format, args). A key is told from a format by having no '{' while a string
+        /// follows it; a keyed line is throttled like Every (2 s), an unkeyed one is written like
+        /// Verbose. One params overload, so a format whose first argument is a string is never
+        /// bound as (key, message). Nothing is formatted while RuleLog is off.
+        /// </summary>
+        public static void Trace(string first, params object[] rest)
+        {
+            if (!On || first == null)
+                return;
+            rest = rest ?? new object[0];
+            bool keyed = rest.Length > 0 && rest[0] is string && first.IndexOf('{') < 0;
+            string format = keyed ? (string)rest[0] : first;
+            object[] args = rest;
+            if (keyed) { args = new object[rest.Length - 1]; Array.Copy(rest, 1, args, 0, args.Length); }
+            string text;
+            try { text = args.Length == 0 ? format : string.Format(format, args); }
+            catch (FormatException) { text = format + " [" + string.Join(", ", args) + "]"; }
+            if (keyed) Every(first, 2.0, text);
+            else Sink(text);
+        }
+
         /// <summary>A value rendered for one line: null reads as "null",
         /// line breaks fold to " | ", a CHECK OFF marker folds to one token,
         /// and long text is cut with its full length shown.</summary>

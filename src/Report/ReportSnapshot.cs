@@ -158,7 +158,7 @@ namespace ValheimDiscordRelay.Report
 				if (best == null || p.Damage > best.Damage)
 					best = p;
 			}
-			{ var __rv = best; if (ValheimDiscordRelay.Core.RuleLog.IsOn()) { FensaroCore.Common.ModLog.Every("ReportSnapshot.TopDamage:148", 2d, string.Format("ReportSnapshot.TopDamage: returns {0} (line 148)", __rv)); }; return __rv; }
+			{ var __rv = best; if (ValheimDiscordRelay.Core.RuleLog.IsOn()) { KydlCore.Common.ModLog.Every("ReportSnapshot.TopDamage:148", 2d, string.Format("ReportSnapshot.TopDamage: returns {0} (line 148)", __rv)); }; return __rv; }
 		}
 	}
 }

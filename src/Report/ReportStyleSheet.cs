@@ -44,10 +44,10 @@ namespace ValheimDiscordRelay.Report
         {
             // The IsOn check keeps the string concatenation from running when logging is off; the
             // same pattern repeats in every method.
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.Apply", 2.0, "ElementInfo.Apply(root=" + root + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.Apply", 2.0, "ElementInfo.Apply(root=" + root + ")");
             if (root == null)
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.Apply:123", 2.0, "ElementInfo.Apply: returns (line 123) - inputs (root=" + root + ")");
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.Apply:123", 2.0, "ElementInfo.Apply: returns (line 123) - inputs (root=" + root + ")");
                 return;
             }
 
@@ -61,7 +61,7 @@ namespace ValheimDiscordRelay.Report
         /// <summary>Reapplies the style sheet to one element.</summary>
         internal void Refresh(VisualElement element)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.Refresh", 2.0, "ElementInfo.Refresh(element=" + element + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.Refresh", 2.0, "ElementInfo.Refresh(element=" + element + ")");
             if (element != null)
             {
                 // Children are not reapplied; Apply covers a whole subtree.
@@ -75,7 +75,7 @@ namespace ValheimDiscordRelay.Report
         /// </summary>
         private void ApplyTo(VisualElement element)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.ApplyTo", 2.0, "ElementInfo.ApplyTo(element=" + element + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.ApplyTo", 2.0, "ElementInfo.ApplyTo(element=" + element + ")");
             ElementInfo info = GetInfo(element);
             // The state handlers call info.Owner.ApplyTo, so whichever sheet applied this element
             // last is the one that reacts to hover and press. Infos is static, so an element has
@@ -91,7 +91,7 @@ namespace ValheimDiscordRelay.Report
                 _rules.Sort(delegate (Rule a, Rule b)
                 {
                     int bySpecificity = a.Selector.Specificity.CompareTo(b.Selector.Specificity);
-                    { int r = (bySpecificity != 0 ? bySpecificity : a.Order.CompareTo(b.Order)); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.ApplyTo:152", 2.0, "ElementInfo.ApplyTo: returns " + r + " (line 152)"); return r; }
+                    { int r = (bySpecificity != 0 ? bySpecificity : a.Order.CompareTo(b.Order)); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.ApplyTo:152", 2.0, "ElementInfo.ApplyTo: returns " + r + " (line 152)"); return r; }
                 });
                 _sorted = true;
             }
@@ -194,7 +194,7 @@ namespace ValheimDiscordRelay.Report
         /// </summary>
         private static void RestoreProperty(VisualElement element, ElementInfo info, string property)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.RestoreProperty", 2.0, "ElementInfo.RestoreProperty(element=" + element + ", info=" + info + ", property=" + property + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.RestoreProperty", 2.0, "ElementInfo.RestoreProperty(element=" + element + ", info=" + info + ", property=" + property + ")");
             try
             {
                 object original;
@@ -223,13 +223,13 @@ namespace ValheimDiscordRelay.Report
 
         private static void LogApplyFailure(string property, Exception ex)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.LogApplyFailure", 2.0, "ElementInfo.LogApplyFailure(property=" + property + ", ex=" + ex + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.LogApplyFailure", 2.0, "ElementInfo.LogApplyFailure(property=" + property + ", ex=" + ex + ")");
             // At most once every 30 seconds, not once per element: the cascade can hit the same
             // property on hundreds of report rows.
             float now = Time.unscaledTime;
             if (now < _nextApplyFailureLog)
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.LogApplyFailure:246", 2.0, "ElementInfo.LogApplyFailure: returns (line 246) - inputs (property=" + property + ", ex=" + ex + ")");
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.LogApplyFailure:246", 2.0, "ElementInfo.LogApplyFailure: returns (line 246) - inputs (property=" + property + ", ex=" + ex + ")");
                 return;
             }
             // _nextApplyFailureLog is static, so the 30-second window is shared by all sheets and
@@ -250,14 +250,14 @@ namespace ValheimDiscordRelay.Report
         /// </summary>
         private static ElementInfo GetInfo(VisualElement element)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.GetInfo", 2.0, "ElementInfo.GetInfo(element=" + element + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.GetInfo", 2.0, "ElementInfo.GetInfo(element=" + element + ")");
             ElementInfo info;
             if (!Infos.TryGetValue(element, out info))
             {
                 info = new ElementInfo();
                 Infos.Add(element, info);
             }
-            { ElementInfo r = info; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.GetInfo:262", 2.0, "ElementInfo.GetInfo: returns " + r + " (line 262)"); return r; }
+            { ElementInfo r = info; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.GetInfo:262", 2.0, "ElementInfo.GetInfo: returns " + r + " (line 262)"); return r; }
         }
 
         /// <summary>
@@ -277,7 +277,7 @@ namespace ValheimDiscordRelay.Report
 
         private static void AddStateHandlers(VisualElement element, ElementInfo info)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.AddStateHandlers", 2.0, "ElementInfo.AddStateHandlers(element=" + element + ", info=" + info + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.AddStateHandlers", 2.0, "ElementInfo.AddStateHandlers(element=" + element + ", info=" + info + ")");
             info.HandlersAdded = true;
 
             // The closures capture element and info. info.Owner is read when the event fires, not
@@ -322,43 +322,43 @@ namespace ValheimDiscordRelay.Report
 
         private static bool MatchesCompound(Compound compound, VisualElement element)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesCompound", 2.0, "ElementInfo.MatchesCompound(compound=" + compound + ", element=" + element + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesCompound", 2.0, "ElementInfo.MatchesCompound(compound=" + compound + ", element=" + element + ")");
             // The type is the element's runtime class name, compared case-sensitively: "Label"
             // matches and "label" does not. A compound with no type, id or classes matches every
             // element.
             if (compound.Type != null && !string.Equals(element.GetType().Name, compound.Type, StringComparison.Ordinal))
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesCompound:314", 2.0, "ElementInfo.MatchesCompound: returns false (line 314) - inputs (compound=" + compound + ", element=" + element + ")");
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesCompound:314", 2.0, "ElementInfo.MatchesCompound: returns false (line 314) - inputs (compound=" + compound + ", element=" + element + ")");
                 return false;
             }
             if (compound.Id != null && !string.Equals(element.name, compound.Id, StringComparison.Ordinal))
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesCompound:317", 2.0, "ElementInfo.MatchesCompound: returns false (line 317) - inputs (compound=" + compound + ", element=" + element + ")");
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesCompound:317", 2.0, "ElementInfo.MatchesCompound: returns false (line 317) - inputs (compound=" + compound + ", element=" + element + ")");
                 return false;
             }
             for (int i = 0; i < compound.Classes.Count; i++)
             {
                 if (!element.ClassListContains(compound.Classes[i]))
                 {
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesCompound:322", 2.0, "ElementInfo.MatchesCompound: returns false (line 322) - inputs (compound=" + compound + ", element=" + element + ")");
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesCompound:322", 2.0, "ElementInfo.MatchesCompound: returns false (line 322) - inputs (compound=" + compound + ", element=" + element + ")");
                     return false;
                 }
             }
-            { bool r = true; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesCompound:325", 2.0, "ElementInfo.MatchesCompound: returns " + r + " (line 325) - inputs (compound=" + compound + ", element=" + element + ")"); return r; }
+            { bool r = true; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesCompound:325", 2.0, "ElementInfo.MatchesCompound: returns " + r + " (line 325) - inputs (compound=" + compound + ", element=" + element + ")"); return r; }
         }
 
         /// <summary>Whether the part of the selector that ends at the given index can match this element, following the parts to the left for as long as the combinators allow.</summary>
         private static bool MatchesFrom(Selector selector, int index, VisualElement element)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesFrom", 2.0, "ElementInfo.MatchesFrom(selector=" + selector + ", index=" + index + ", element=" + element + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesFrom", 2.0, "ElementInfo.MatchesFrom(selector=" + selector + ", index=" + index + ", element=" + element + ")");
             if (!MatchesCompound(selector.Parts[index], element))
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesFrom:333", 2.0, "ElementInfo.MatchesFrom: returns false (line 333) - inputs (selector=" + selector + ", index=" + index + ", element=" + element + ")");
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesFrom:333", 2.0, "ElementInfo.MatchesFrom: returns false (line 333) - inputs (selector=" + selector + ", index=" + index + ", element=" + element + ")");
                 return false;
             }
             if (index == 0)
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesFrom:336", 2.0, "ElementInfo.MatchesFrom: returns true (line 336) - inputs (selector=" + selector + ", index=" + index + ", element=" + element + ")");
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesFrom:336", 2.0, "ElementInfo.MatchesFrom: returns true (line 336) - inputs (selector=" + selector + ", index=" + index + ", element=" + element + ")");
                 return true;
             }
 
@@ -367,7 +367,7 @@ namespace ValheimDiscordRelay.Report
             // requires the direct parent.
             if (selector.Combinators[index - 1] == '>')
             {
-                { bool r = (parent != null && MatchesFrom(selector, index - 1, parent)); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesFrom:341", 2.0, "ElementInfo.MatchesFrom: returns " + r + " (line 341)"); return r; }
+                { bool r = (parent != null && MatchesFrom(selector, index - 1, parent)); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesFrom:341", 2.0, "ElementInfo.MatchesFrom: returns " + r + " (line 341)"); return r; }
             }
 
             // For a descendant combinator each ancestor is tried in turn, nearest first, and the
@@ -376,19 +376,19 @@ namespace ValheimDiscordRelay.Report
             {
                 if (MatchesFrom(selector, index - 1, parent))
                 {
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesFrom:346", 2.0, "ElementInfo.MatchesFrom: returns true (line 346) - inputs (selector=" + selector + ", index=" + index + ", element=" + element + ")");
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesFrom:346", 2.0, "ElementInfo.MatchesFrom: returns true (line 346) - inputs (selector=" + selector + ", index=" + index + ", element=" + element + ")");
                     return true;
                 }
                 parent = parent.parent;
             }
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.MatchesFrom:351", 2.0, "ElementInfo.MatchesFrom: returns false (line 351) - inputs (selector=" + selector + ", index=" + index + ", element=" + element + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.MatchesFrom:351", 2.0, "ElementInfo.MatchesFrom: returns false (line 351) - inputs (selector=" + selector + ", index=" + index + ", element=" + element + ")");
             return false;
         }
 
         /// <summary>Whether every pseudo-class of the compound holds for the element right now.</summary>
         private static bool PseudosHold(Compound compound, VisualElement element, ElementInfo info)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.PseudosHold", 2.0, "ElementInfo.PseudosHold(compound=" + compound + ", element=" + element + ", info=" + info + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.PseudosHold", 2.0, "ElementInfo.PseudosHold(compound=" + compound + ", element=" + element + ", info=" + info + ")");
             for (int i = 0; i < compound.Pseudos.Count; i++)
             {
                 switch (compound.Pseudos[i])
@@ -396,14 +396,14 @@ namespace ValheimDiscordRelay.Report
                     case "hover":
                         if (!info.Hover)
                         {
-                            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.PseudosHold:363", 2.0, "ElementInfo.PseudosHold: returns false (line 363) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
+                            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.PseudosHold:363", 2.0, "ElementInfo.PseudosHold: returns false (line 363) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
                             return false;
                         }
                         break;
                     case "active":
                         if (!info.Active)
                         {
-                            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.PseudosHold:368", 2.0, "ElementInfo.PseudosHold: returns false (line 368) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
+                            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.PseudosHold:368", 2.0, "ElementInfo.PseudosHold: returns false (line 368) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
                             return false;
                         }
                         break;
@@ -413,25 +413,25 @@ namespace ValheimDiscordRelay.Report
                         // after SetEnabled for :disabled and :enabled to update.
                         if (element.enabledInHierarchy)
                         {
-                            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.PseudosHold:373", 2.0, "ElementInfo.PseudosHold: returns false (line 373) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
+                            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.PseudosHold:373", 2.0, "ElementInfo.PseudosHold: returns false (line 373) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
                             return false;
                         }
                         break;
                     case "enabled":
                         if (!element.enabledInHierarchy)
                         {
-                            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.PseudosHold:378", 2.0, "ElementInfo.PseudosHold: returns false (line 378) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
+                            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.PseudosHold:378", 2.0, "ElementInfo.PseudosHold: returns false (line 378) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
                             return false;
                         }
                         break;
                     // ParseSelector accepts only the four lowercase names above, so parsed rules
                     // never get here. Any other name is treated as not holding.
                     default:
-                        if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.PseudosHold:382", 2.0, "ElementInfo.PseudosHold: returns false (line 382) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
+                        if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.PseudosHold:382", 2.0, "ElementInfo.PseudosHold: returns false (line 382) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
                         return false;
                 }
             }
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ElementInfo.PseudosHold:386", 2.0, "ElementInfo.PseudosHold: returns true (line 386) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ElementInfo.PseudosHold:386", 2.0, "ElementInfo.PseudosHold: returns true (line 386) - inputs (compound=" + compound + ", element=" + element + ", info=" + info + ")");
             return true;
         }
 
@@ -484,10 +484,10 @@ namespace ValheimDiscordRelay.Report
         /// <summary>Adds the parsed form of a whole CSS text to the cascade; everything else on the sheet is kept, and a later declaration of the same name wins over an earlier one.</summary>
         internal void AddSource(string text, string source)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.AddSource", 2.0, "ReportStyleSheet.AddSource(text=" + text + ", source=" + source + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.AddSource", 2.0, "ReportStyleSheet.AddSource(text=" + text + ", source=" + source + ")");
             if (string.IsNullOrEmpty(text))
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.AddSource:26", 2.0, "ReportStyleSheet.AddSource: returns (line 26) - inputs (text=" + text + ", source=" + source + ")");
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.AddSource:26", 2.0, "ReportStyleSheet.AddSource: returns (line 26) - inputs (text=" + text + ", source=" + source + ")");
                 return;
             }
 
@@ -573,19 +573,19 @@ namespace ValheimDiscordRelay.Report
         /// </summary>
         private static bool IsRoot(string selector)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.IsRoot", 2.0, "ReportStyleSheet.IsRoot(selector=" + selector + ")");
-            { bool r = string.Equals(selector.Trim(), ":root", StringComparison.OrdinalIgnoreCase); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.IsRoot:89", 2.0, "ReportStyleSheet.IsRoot: returns " + r + " (line 89)"); return r; }
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.IsRoot", 2.0, "ReportStyleSheet.IsRoot(selector=" + selector + ")");
+            { bool r = string.Equals(selector.Trim(), ":root", StringComparison.OrdinalIgnoreCase); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.IsRoot:89", 2.0, "ReportStyleSheet.IsRoot: returns " + r + " (line 89)"); return r; }
         }
 
         #region Diagnostics
 
         private void Warn(string source, int line, string message)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.Warn", 2.0, "ReportStyleSheet.Warn(source=" + source + ", line=" + line + ", message=" + message + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.Warn", 2.0, "ReportStyleSheet.Warn(source=" + source + ", line=" + line + ", message=" + message + ")");
             _warnings++;
             if (_warnings > MaxWarningsPerSource)
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.Warn:98", 2.0, "ReportStyleSheet.Warn: returns (line 98) - inputs (source=" + source + ", line=" + line + ", message=" + message + ")");
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.Warn:98", 2.0, "ReportStyleSheet.Warn: returns (line 98) - inputs (source=" + source + ", line=" + line + ", message=" + message + ")");
                 return;
             }
             // The 25th warning carries the note. The 26th and later are counted but not shown.
@@ -596,7 +596,7 @@ namespace ValheimDiscordRelay.Report
         /// <summary>Replaces comments with blanks, keeping its positions so that a warning can point at the right line.</summary>
         private static string StripComments(string text)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.StripComments", 2.0, "ReportStyleSheet.StripComments(text=" + text + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.StripComments", 2.0, "ReportStyleSheet.StripComments(text=" + text + ")");
             StringBuilder sb = new StringBuilder(text.Length);
             int i = 0;
             while (i < text.Length)
@@ -616,12 +616,12 @@ namespace ValheimDiscordRelay.Report
                 sb.Append(text[i]);
                 i++;
             }
-            string r = sb.ToString(); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.StripComments:130", 2.0, "ReportStyleSheet.StripComments: returns " + r + " (line 130)"); return r;
+            string r = sb.ToString(); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.StripComments:130", 2.0, "ReportStyleSheet.StripComments: returns " + r + " (line 130)"); return r;
         }
 
         private static int CountLines(string text, int upTo)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.CountLines", 2.0, "ReportStyleSheet.CountLines(text=" + text + ", upTo=" + upTo + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.CountLines", 2.0, "ReportStyleSheet.CountLines(text=" + text + ", upTo=" + upTo + ")");
             int n = 0;
             for (int i = 0; i < upTo && i < text.Length; i++)
             {
@@ -630,14 +630,14 @@ namespace ValheimDiscordRelay.Report
                     n++;
                 }
             }
-            { int r = n; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.CountLines:143", 2.0, "ReportStyleSheet.CountLines: returns " + r + " (line 143)"); return r; }
+            { int r = n; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.CountLines:143", 2.0, "ReportStyleSheet.CountLines: returns " + r + " (line 143)"); return r; }
         }
 
         #endregion
 
         private List<Block> SplitBlocks(string text, string source)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.SplitBlocks", 2.0, "ReportStyleSheet.SplitBlocks(text=" + text + ", source=" + source + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.SplitBlocks", 2.0, "ReportStyleSheet.SplitBlocks(text=" + text + ", source=" + source + ")");
             List<Block> blocks = new List<Block>();
             int i = 0;
             while (i < text.Length)
@@ -667,7 +667,7 @@ namespace ValheimDiscordRelay.Report
                 blocks.Add(block);
                 i = close + 1;
             }
-            { List<Block> r = blocks; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.SplitBlocks:178", 2.0, "ReportStyleSheet.SplitBlocks: returns " + r + " (line 178)"); return r; }
+            { List<Block> r = blocks; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.SplitBlocks:178", 2.0, "ReportStyleSheet.SplitBlocks: returns " + r + " (line 178)"); return r; }
         }
 
         private struct Block
@@ -716,12 +716,12 @@ namespace ValheimDiscordRelay.Report
                 result.Add(new KeyValuePair<string, string>(name, value));
                 lines.Add(at);
             }
-            { List<KeyValuePair<string, string>> r = result; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.SplitBlocks:211", 2.0, "ReportStyleSheet.SplitBlocks: returns " + r + " (line 211)"); return r; }
+            { List<KeyValuePair<string, string>> r = result; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.SplitBlocks:211", 2.0, "ReportStyleSheet.SplitBlocks: returns " + r + " (line 211)"); return r; }
         }
 
         private List<Declaration> ReadDeclarations(Block block, string source)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ReadDeclarations", 2.0, "ReportStyleSheet.ReadDeclarations(block=" + block + ", source=" + source + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ReadDeclarations", 2.0, "ReportStyleSheet.ReadDeclarations(block=" + block + ", source=" + source + ")");
             List<Declaration> result = new List<Declaration>();
             List<int> lines;
             List<KeyValuePair<string, string>> pieces = SplitDeclarations(block, out lines);
@@ -755,19 +755,19 @@ namespace ValheimDiscordRelay.Report
                     Warn(source, at, "'" + name + ": " + value + "' skipped: " + problem);
                 }
             }
-            { List<Declaration> r = result; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ReadDeclarations:252", 2.0, "ReportStyleSheet.ReadDeclarations: returns " + r + " (line 252)"); return r; }
+            { List<Declaration> r = result; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ReadDeclarations:252", 2.0, "ReportStyleSheet.ReadDeclarations: returns " + r + " (line 252)"); return r; }
         }
 
         /// <summary>Replaces var(--name) and var(--name, fallback), repeating until nothing changes; null when a variable has no value.</summary>
         private string ResolveVariables(string value)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables", 2.0, "ReportStyleSheet.ResolveVariables(value=" + value + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables", 2.0, "ReportStyleSheet.ResolveVariables(value=" + value + ")");
             for (int guard = 0; guard < 8; guard++)
             {
                 int at = value.IndexOf("var(", StringComparison.Ordinal);
                 if (at < 0)
                 {
-                    string r = value; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables:263", 2.0, "ReportStyleSheet.ResolveVariables: returns " + r + " (line 263)"); return r;
+                    string r = value; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables:263", 2.0, "ReportStyleSheet.ResolveVariables: returns " + r + " (line 263)"); return r;
                 }
                 int depth = 0;
                 int close = -1;
@@ -791,7 +791,7 @@ namespace ValheimDiscordRelay.Report
                 }
                 if (close < 0)
                 {
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables:286", 2.0, "ReportStyleSheet.ResolveVariables: returns null (line 286) - inputs (value=" + value + ")"); return null;
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables:286", 2.0, "ReportStyleSheet.ResolveVariables: returns null (line 286) - inputs (value=" + value + ")"); return null;
                 }
                 string inner = value.Substring(at + 4, close - at - 4);
                 string fallback = null;
@@ -813,7 +813,7 @@ namespace ValheimDiscordRelay.Report
                 }
                 if (replacement == null)
                 {
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables:304", 2.0, "ReportStyleSheet.ResolveVariables: returns null (line 304) - inputs (value=" + value + ")"); return null;
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables:304", 2.0, "ReportStyleSheet.ResolveVariables: returns null (line 304) - inputs (value=" + value + ")"); return null;
                 }
                 // Only the leftmost var() is replaced per pass, and the result is searched again
                 // on the next pass, so a variable whose value holds another var() also resolves.
@@ -821,7 +821,7 @@ namespace ValheimDiscordRelay.Report
                 // null.
                 value = value.Substring(0, at) + replacement + value.Substring(close + 1);
             }
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables:310", 2.0, "ReportStyleSheet.ResolveVariables: returns null (line 310) - inputs (value=" + value + ")"); return null;
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables:310", 2.0, "ReportStyleSheet.ResolveVariables: returns null (line 310) - inputs (value=" + value + ")"); return null;
         }
 
         #region Selectors
@@ -832,13 +832,13 @@ namespace ValheimDiscordRelay.Report
         /// </summary>
         private static bool IsIdentChar(char c)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.IsIdentChar", 2.0, "ReportStyleSheet.IsIdentChar(c=" + c + ")");
-            { bool r = char.IsLetterOrDigit(c) || c == '-' || c == '_'; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.IsIdentChar:318", 2.0, "ReportStyleSheet.IsIdentChar: returns " + r + " (line 318)"); return r; }
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.IsIdentChar", 2.0, "ReportStyleSheet.IsIdentChar(c=" + c + ")");
+            { bool r = char.IsLetterOrDigit(c) || c == '-' || c == '_'; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.IsIdentChar:318", 2.0, "ReportStyleSheet.IsIdentChar: returns " + r + " (line 318)"); return r; }
         }
 
         private static Selector ParseSelector(string text, out string problem)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector", 2.0, "ReportStyleSheet.ParseSelector(text=" + text + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector", 2.0, "ReportStyleSheet.ParseSelector(text=" + text + ")");
             problem = null;
             Selector result = new Selector();
             int i = 0;
@@ -890,7 +890,7 @@ namespace ValheimDiscordRelay.Report
                         if (name.Length == 0)
                         {
                             problem = "a name is missing after '" + ch + "'.";
-                            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:374", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 374) - inputs (text=" + text + ")"); return null;
+                            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:374", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 374) - inputs (text=" + text + ")"); return null;
                         }
                         if (ch == '.')
                         {
@@ -906,7 +906,7 @@ namespace ValheimDiscordRelay.Report
                             if (lower != "hover" && lower != "active" && lower != "disabled" && lower != "enabled")
                             {
                                 problem = "the pseudo-class ':" + name + "' is not supported (use :hover, :active, :disabled or :enabled).";
-                                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:391", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 391) - inputs (text=" + text + ")"); return null;
+                                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:391", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 391) - inputs (text=" + text + ")"); return null;
                             }
                             part.Pseudos.Add(lower);
                         }
@@ -925,7 +925,7 @@ namespace ValheimDiscordRelay.Report
                         continue;
                     }
                     problem = "unexpected '" + ch + "'.";
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:409", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 409) - inputs (text=" + text + ")"); return null;
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:409", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 409) - inputs (text=" + text + ")"); return null;
                 }
 
                 if (result.Parts.Count > 0)
@@ -939,12 +939,12 @@ namespace ValheimDiscordRelay.Report
             if (result.Parts.Count == 0)
             {
                 problem = "it is empty.";
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:423", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 423) - inputs (text=" + text + ")"); return null;
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:423", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 423) - inputs (text=" + text + ")"); return null;
             }
             if (pendingCombinator == '>')
             {
                 problem = "it ends with '>'.";
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:429", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 429) - inputs (text=" + text + ")"); return null;
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:429", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 429) - inputs (text=" + text + ")"); return null;
             }
             // Pseudo-classes may appear only on the last part. ApplyTo therefore tests PseudosHold
             // on Parts[Count - 1] alone, and the handlers on the matched element see every state
@@ -954,7 +954,7 @@ namespace ValheimDiscordRelay.Report
                 if (result.Parts[p].Pseudos.Count > 0)
                 {
                     problem = "pseudo-classes are only supported on the last part of a selector.";
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:437", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 437) - inputs (text=" + text + ")"); return null;
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:437", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 437) - inputs (text=" + text + ")"); return null;
                 }
             }
 
@@ -975,7 +975,7 @@ namespace ValheimDiscordRelay.Report
                 }
             }
             result.Specificity = specificity;
-            { Selector r = result; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:454", 2.0, "ReportStyleSheet.ParseSelector: returns " + r + " (line 454)"); return r; }
+            { Selector r = result; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:454", 2.0, "ReportStyleSheet.ParseSelector: returns " + r + " (line 454)"); return r; }
         }
 
         #endregion
@@ -994,16 +994,16 @@ namespace ValheimDiscordRelay.Report
                     table[p.Name] = p;
                 }
             }
-            { Dictionary<string, PropertyInfo> r = table; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Verbose("ReportStyleSheet.BuildPropertyTable: returns " + r + " (line 29)"); return r; }
+            { Dictionary<string, PropertyInfo> r = table; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose("ReportStyleSheet.BuildPropertyTable: returns " + r + " (line 29)"); return r; }
         }
 
         /// <summary>The style property name for a kebab-case CSS name, with the one spelled out that does not follow the pattern.</summary>
         private static string MapName(string cssName)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.MapName", 2.0, "ReportStyleSheet.MapName(cssName=" + cssName + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.MapName", 2.0, "ReportStyleSheet.MapName(cssName=" + cssName + ")");
             if (cssName == "-unity-font-style")
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.MapName:37", 2.0, "ReportStyleSheet.MapName: returns \"unityFontStyleAndWeight\" (line 37) - inputs (cssName=" + cssName + ")"); return "unityFontStyleAndWeight";
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.MapName:37", 2.0, "ReportStyleSheet.MapName: returns \"unityFontStyleAndWeight\" (line 37) - inputs (cssName=" + cssName + ")"); return "unityFontStyleAndWeight";
             }
             // Leading dashes are dropped and each further dash uppercases the next character.
             // "background-color" becomes "backgroundColor", and "-unity-text-align" becomes
@@ -1021,39 +1021,39 @@ namespace ValheimDiscordRelay.Report
                 sb.Append(upper ? char.ToUpperInvariant(c) : c);
                 upper = false;
             }
-            string r = sb.ToString(); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.MapName:56", 2.0, "ReportStyleSheet.MapName: returns " + r + " (line 56)"); return r;
+            string r = sb.ToString(); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.MapName:56", 2.0, "ReportStyleSheet.MapName: returns " + r + " (line 56)"); return r;
         }
 
         private bool ParseDeclaration(string name, string value, List<Declaration> output, out string problem)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration", 2.0, "ReportStyleSheet.ParseDeclaration(name=" + name + ", value=" + value + ", output=" + output + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration", 2.0, "ReportStyleSheet.ParseDeclaration(name=" + name + ", value=" + value + ", output=" + output + ")");
             switch (name)
             {
                 // The shorthands expand into four longhand declarations. Every other name goes
                 // through MapName to a single property.
                 case "margin":
-                    { bool r = ExpandBox(new[] { "marginTop", "marginRight", "marginBottom", "marginLeft" }, value, output, out problem); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:65", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 65)"); return r; }
+                    { bool r = ExpandBox(new[] { "marginTop", "marginRight", "marginBottom", "marginLeft" }, value, output, out problem); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:65", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 65)"); return r; }
                 case "padding":
-                    { bool r = ExpandBox(new[] { "paddingTop", "paddingRight", "paddingBottom", "paddingLeft" }, value, output, out problem); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:68", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 68)"); return r; }
+                    { bool r = ExpandBox(new[] { "paddingTop", "paddingRight", "paddingBottom", "paddingLeft" }, value, output, out problem); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:68", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 68)"); return r; }
                 case "border-width":
-                    { bool r = ExpandBox(new[] { "borderTopWidth", "borderRightWidth", "borderBottomWidth", "borderLeftWidth" }, value, output, out problem); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:71", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 71)"); return r; }
+                    { bool r = ExpandBox(new[] { "borderTopWidth", "borderRightWidth", "borderBottomWidth", "borderLeftWidth" }, value, output, out problem); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:71", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 71)"); return r; }
                 case "border-color":
-                    { bool r = ExpandBox(new[] { "borderTopColor", "borderRightColor", "borderBottomColor", "borderLeftColor" }, value, output, out problem); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:74", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 74)"); return r; }
+                    { bool r = ExpandBox(new[] { "borderTopColor", "borderRightColor", "borderBottomColor", "borderLeftColor" }, value, output, out problem); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:74", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 74)"); return r; }
                 case "border-radius":
-                    { bool r = ExpandBox(new[] { "borderTopLeftRadius", "borderTopRightRadius", "borderBottomRightRadius", "borderBottomLeftRadius" }, value, output, out problem); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:77", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 77)"); return r; }
+                    { bool r = ExpandBox(new[] { "borderTopLeftRadius", "borderTopRightRadius", "borderBottomRightRadius", "borderBottomLeftRadius" }, value, output, out problem); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:77", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 77)"); return r; }
             }
-            { bool r = ParseSingle(MapName(name), value, output, out problem); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:80", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 80)"); return r; }
+            { bool r = ParseSingle(MapName(name), value, output, out problem); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseDeclaration:80", 2.0, "ReportStyleSheet.ParseDeclaration: returns " + r + " (line 80)"); return r; }
         }
 
         private bool ExpandBox(string[] properties, string value, List<Declaration> output, out string problem)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ExpandBox", 2.0, "ReportStyleSheet.ExpandBox(properties=" + properties + ", value=" + value + ", output=" + output + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ExpandBox", 2.0, "ReportStyleSheet.ExpandBox(properties=" + properties + ", value=" + value + ", output=" + output + ")");
             List<string> tokens = Tokenize(value);
             problem = null;
             if (tokens.Count < 1 || tokens.Count > 4)
             {
                 problem = "expected one to four values.";
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ExpandBox:94", 2.0, "ReportStyleSheet.ExpandBox: returns false (line 94) - inputs (properties=" + properties + ", value=" + value + ", output=" + output + ")"); return false;
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ExpandBox:94", 2.0, "ReportStyleSheet.ExpandBox: returns false (line 94) - inputs (properties=" + properties + ", value=" + value + ", output=" + output + ")"); return false;
             }
             // CSS box order is top, right, bottom, left. A missing bottom copies top and a missing
             // left copies right, so "4px 8px" gives 4, 8, 4, 8 and "1 2 3" gives 1, 2, 3, 2. For
@@ -1069,16 +1069,16 @@ namespace ValheimDiscordRelay.Report
             {
                 if (!ParseSingle(properties[i], values[i], made, out problem))
                 {
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ExpandBox:107", 2.0, "ReportStyleSheet.ExpandBox: returns false (line 107) - inputs (properties=" + properties + ", value=" + value + ", output=" + output + ")"); return false;
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ExpandBox:107", 2.0, "ReportStyleSheet.ExpandBox: returns false (line 107) - inputs (properties=" + properties + ", value=" + value + ", output=" + output + ")"); return false;
                 }
             }
             output.AddRange(made);
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ExpandBox:111", 2.0, "ReportStyleSheet.ExpandBox: returns true (line 111) - inputs (properties=" + properties + ", value=" + value + ", output=" + output + ")"); return true;
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ExpandBox:111", 2.0, "ReportStyleSheet.ExpandBox: returns true (line 111) - inputs (properties=" + properties + ", value=" + value + ", output=" + output + ")"); return true;
         }
 
         private bool ParseSingle(string property, string value, List<Declaration> output, out string problem)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSingle", 2.0, "ReportStyleSheet.ParseSingle(property=" + property + ", value=" + value + ", output=" + output + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSingle", 2.0, "ReportStyleSheet.ParseSingle(property=" + property + ", value=" + value + ", output=" + output + ")");
             problem = null;
             PropertyInfo info;
             // Unknown names are rejected here, so every Declaration.Property is a key of
@@ -1086,24 +1086,24 @@ namespace ValheimDiscordRelay.Report
             if (!StyleProperties.TryGetValue(property, out info))
             {
                 problem = "unknown property.";
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSingle:123", 2.0, "ReportStyleSheet.ParseSingle: returns false (line 123) - inputs (property=" + property + ", value=" + value + ", output=" + output + ")"); return false;
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSingle:123", 2.0, "ReportStyleSheet.ParseSingle: returns false (line 123) - inputs (property=" + property + ", value=" + value + ", output=" + output + ")"); return false;
             }
             object parsed = ParseValue(info.PropertyType, value);
             if (parsed == null)
             {
                 problem = "the value is not valid for this property.";
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSingle:130", 2.0, "ReportStyleSheet.ParseSingle: returns false (line 130) - inputs (property=" + property + ", value=" + value + ", output=" + output + ")"); return false;
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSingle:130", 2.0, "ReportStyleSheet.ParseSingle: returns false (line 130) - inputs (property=" + property + ", value=" + value + ", output=" + output + ")"); return false;
             }
             Declaration declaration = new Declaration();
             declaration.Property = property;
             declaration.Value = parsed;
             output.Add(declaration);
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseSingle:137", 2.0, "ReportStyleSheet.ParseSingle: returns true (line 137) - inputs (property=" + property + ", value=" + value + ", output=" + output + ")"); return true;
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSingle:137", 2.0, "ReportStyleSheet.ParseSingle: returns true (line 137) - inputs (property=" + property + ", value=" + value + ", output=" + output + ")"); return true;
         }
 
         private static List<string> Tokenize(string value)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.Tokenize", 2.0, "ReportStyleSheet.Tokenize(value=" + value + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.Tokenize", 2.0, "ReportStyleSheet.Tokenize(value=" + value + ")");
             List<string> result = new List<string>();
             StringBuilder current = new StringBuilder();
             int depth = 0;
@@ -1134,7 +1134,7 @@ namespace ValheimDiscordRelay.Report
             {
                 result.Add(current.ToString());
             }
-            { List<string> r = result; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.Tokenize:172", 2.0, "ReportStyleSheet.Tokenize: returns " + r + " (line 172)"); return r; }
+            { List<string> r = result; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.Tokenize:172", 2.0, "ReportStyleSheet.Tokenize: returns " + r + " (line 172)"); return r; }
         }
 
         #endregion
@@ -1143,7 +1143,7 @@ namespace ValheimDiscordRelay.Report
 
         private static object ParseValue(Type styleType, string value)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue", 2.0, "ReportStyleSheet.ParseValue(styleType=" + styleType + ", value=" + value + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue", 2.0, "ReportStyleSheet.ParseValue(styleType=" + styleType + ", value=" + value + ")");
             value = value.Trim();
             string lower = value.ToLowerInvariant();
 
@@ -1153,33 +1153,33 @@ namespace ValheimDiscordRelay.Report
                 // without one throws, which is caught below and yields null.
                 if (lower == "initial")
                 {
-                    { object r = Activator.CreateInstance(styleType, StyleKeyword.Initial); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:185", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 185)"); return r; }
+                    { object r = Activator.CreateInstance(styleType, StyleKeyword.Initial); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:185", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 185)"); return r; }
                 }
 
                 if (styleType == typeof(StyleColor))
                 {
                     Color color;
-                    object r = TryParseColor(value, out color) ? (object)new StyleColor(color) : null; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:190", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 190)"); return r;
+                    object r = TryParseColor(value, out color) ? (object)new StyleColor(color) : null; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:190", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 190)"); return r;
                 }
                 if (styleType == typeof(StyleLength))
                 {
                     if (lower == "auto")
                     {
-                        { StyleLength r = new StyleLength(StyleKeyword.Auto); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:196", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 196)"); return r; }
+                        { StyleLength r = new StyleLength(StyleKeyword.Auto); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:196", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 196)"); return r; }
                     }
                     if (lower == "none")
                     {
-                        { StyleLength r = new StyleLength(StyleKeyword.None); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:199", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 199)"); return r; }
+                        { StyleLength r = new StyleLength(StyleKeyword.None); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:199", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 199)"); return r; }
                     }
                     Length length;
-                    object r2 = TryParseLength(lower, out length) ? (object)new StyleLength(length) : null; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:202", 2.0, "ReportStyleSheet.ParseValue: returns " + r2 + " (line 202)"); return r2;
+                    object r2 = TryParseLength(lower, out length) ? (object)new StyleLength(length) : null; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:202", 2.0, "ReportStyleSheet.ParseValue: returns " + r2 + " (line 202)"); return r2;
                 }
                 if (styleType == typeof(StyleFloat))
                 {
                     float number;
                     // A bare number and one with "px" are both accepted, so "1.5" and "1.5px" both
                     // give 1.5.
-                    object r = TryParseNumber(lower.EndsWith("px", StringComparison.Ordinal) ? lower.Substring(0, lower.Length - 2) : lower, out number) ? (object)new StyleFloat(number) : null; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:211", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 211)"); return r;
+                    object r = TryParseNumber(lower.EndsWith("px", StringComparison.Ordinal) ? lower.Substring(0, lower.Length - 2) : lower, out number) ? (object)new StyleFloat(number) : null; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:211", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 211)"); return r;
                 }
                 if (styleType == typeof(StyleFontDefinition))
                 {
@@ -1187,7 +1187,7 @@ namespace ValheimDiscordRelay.Report
                     // not return becomes StyleKeyword.Null instead of being skipped.
                     if (!ReportFonts.IsKeyword(lower))
                     {
-                        { object r = null; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:219", 2.0, "ReportStyleSheet.ParseValue: returns null (line 219) - inputs (styleType=" + styleType + ", value=" + value + ")"); return r; }
+                        { object r = null; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:219", 2.0, "ReportStyleSheet.ParseValue: returns null (line 219) - inputs (styleType=" + styleType + ", value=" + value + ")"); return r; }
                     }
                     Font font = ReportFonts.Get(lower);
                     return font != null ? (object)new StyleFontDefinition(FontDefinition.FromFont(font)) : new StyleFontDefinition(StyleKeyword.Null);
@@ -1206,7 +1206,7 @@ namespace ValheimDiscordRelay.Report
                         // ignored.
                         if (string.Equals(member, wanted, StringComparison.OrdinalIgnoreCase))
                         {
-                            { object r = Activator.CreateInstance(styleType, Enum.Parse(enumType, member)); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:235", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 235)"); return r; }
+                            { object r = Activator.CreateInstance(styleType, Enum.Parse(enumType, member)); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:235", 2.0, "ReportStyleSheet.ParseValue: returns " + r + " (line 235)"); return r; }
                         }
                     }
                 }
@@ -1216,18 +1216,18 @@ namespace ValheimDiscordRelay.Report
                 // The value does not fit this property; null is returned below.
                 if (RuleLog.IsOn()) RuleLog.Verbose("ReportStyleSheet.Values.238: caught " + e.GetType().FullName + ": " + e.Message);
             }
-            { object r = null; if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:244", 2.0, "ReportStyleSheet.ParseValue: returns null (line 244) - inputs (styleType=" + styleType + ", value=" + value + ")"); return r; }
+            { object r = null; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseValue:244", 2.0, "ReportStyleSheet.ParseValue: returns null (line 244) - inputs (styleType=" + styleType + ", value=" + value + ")"); return r; }
         }
 
         private static bool TryParseNumber(string text, out float number)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseNumber", 2.0, "ReportStyleSheet.TryParseNumber(text=" + text + ")");
-            { bool r = float.TryParse(text, NumberStyles.Float, Inv, out number); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseNumber:250", 2.0, "ReportStyleSheet.TryParseNumber: returns " + r + " (line 250)"); return r; }
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseNumber", 2.0, "ReportStyleSheet.TryParseNumber(text=" + text + ")");
+            { bool r = float.TryParse(text, NumberStyles.Float, Inv, out number); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseNumber:250", 2.0, "ReportStyleSheet.TryParseNumber: returns " + r + " (line 250)"); return r; }
         }
 
         private static bool TryParseLength(string lower, out Length length)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength", 2.0, "ReportStyleSheet.TryParseLength(lower=" + lower + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength", 2.0, "ReportStyleSheet.TryParseLength(lower=" + lower + ")");
             length = default(Length);
             float number;
             // "50%" is a percent length, while "12px" and a bare "12" are pixels. Any other unit
@@ -1236,22 +1236,22 @@ namespace ValheimDiscordRelay.Report
             {
                 if (!TryParseNumber(lower.Substring(0, lower.Length - 1), out number))
                 {
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength:262", 2.0, "ReportStyleSheet.TryParseLength: returns false (line 262) - inputs (lower=" + lower + ")"); return false;
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength:262", 2.0, "ReportStyleSheet.TryParseLength: returns false (line 262) - inputs (lower=" + lower + ")"); return false;
                 }
                 length = new Length(number, LengthUnit.Percent);
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength:265", 2.0, "ReportStyleSheet.TryParseLength: returns true (line 265) - inputs (lower=" + lower + ")"); return true;
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength:265", 2.0, "ReportStyleSheet.TryParseLength: returns true (line 265) - inputs (lower=" + lower + ")"); return true;
             }
             if (!TryParseNumber(lower.EndsWith("px", StringComparison.Ordinal) ? lower.Substring(0, lower.Length - 2) : lower, out number))
             {
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength:270", 2.0, "ReportStyleSheet.TryParseLength: returns false (line 270) - inputs (lower=" + lower + ")"); return false;
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength:270", 2.0, "ReportStyleSheet.TryParseLength: returns false (line 270) - inputs (lower=" + lower + ")"); return false;
             }
             length = new Length(number, LengthUnit.Pixel);
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength:273", 2.0, "ReportStyleSheet.TryParseLength: returns true (line 273) - inputs (lower=" + lower + ")"); return true;
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseLength:273", 2.0, "ReportStyleSheet.TryParseLength: returns true (line 273) - inputs (lower=" + lower + ")"); return true;
         }
 
         private static bool TryParseColor(string text, out Color color)
         {
-            if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor", 2.0, "ReportStyleSheet.TryParseColor(text=" + text + ")");
+            if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor", 2.0, "ReportStyleSheet.TryParseColor(text=" + text + ")");
             color = Color.clear;
             string trimmed = text.Trim().ToLowerInvariant();
 
@@ -1262,7 +1262,7 @@ namespace ValheimDiscordRelay.Report
                 int close = trimmed.LastIndexOf(')');
                 if (open < 0 || close < open)
                 {
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:288", 2.0, "ReportStyleSheet.TryParseColor: returns false (line 288) - inputs (text=" + text + ")"); return false;
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:288", 2.0, "ReportStyleSheet.TryParseColor: returns false (line 288) - inputs (text=" + text + ")"); return false;
                 }
                 // Commas, spaces and slashes all separate, so "rgb(255, 0, 0)",
                 // "rgba(255,0,0,0.5)" and "rgb(255 0 0 / 50%)" all parse. Channels are numbers
@@ -1270,12 +1270,12 @@ namespace ValheimDiscordRelay.Report
                 string[] parts = trimmed.Substring(open + 1, close - open - 1).Split(new[] { ',', ' ', '/' }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length != 3 && parts.Length != 4)
                 {
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:294", 2.0, "ReportStyleSheet.TryParseColor: returns false (line 294) - inputs (text=" + text + ")"); return false;
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:294", 2.0, "ReportStyleSheet.TryParseColor: returns false (line 294) - inputs (text=" + text + ")"); return false;
                 }
                 float red, green, blue, alpha = 1f;
                 if (!TryParseNumber(parts[0], out red) || !TryParseNumber(parts[1], out green) || !TryParseNumber(parts[2], out blue))
                 {
-                    if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:300", 2.0, "ReportStyleSheet.TryParseColor: returns false (line 300) - inputs (text=" + text + ")"); return false;
+                    if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:300", 2.0, "ReportStyleSheet.TryParseColor: returns false (line 300) - inputs (text=" + text + ")"); return false;
                 }
                 if (parts.Length == 4)
                 {
@@ -1283,7 +1283,7 @@ namespace ValheimDiscordRelay.Report
                     bool percent = a.EndsWith("%", StringComparison.Ordinal);
                     if (!TryParseNumber(percent ? a.Substring(0, a.Length - 1) : a, out alpha))
                     {
-                        if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:308", 2.0, "ReportStyleSheet.TryParseColor: returns false (line 308) - inputs (text=" + text + ")"); return false;
+                        if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:308", 2.0, "ReportStyleSheet.TryParseColor: returns false (line 308) - inputs (text=" + text + ")"); return false;
                     }
                     if (percent)
                     {
@@ -1293,9 +1293,9 @@ namespace ValheimDiscordRelay.Report
                 // Channels are divided by 255 and clamped, and alpha is clamped to 0..1.
                 // "rgba(255, 51, 0, 50%)" gives (1, 0.2, 0, 0.5).
                 color = new Color(Mathf.Clamp01(red / 255f), Mathf.Clamp01(green / 255f), Mathf.Clamp01(blue / 255f), Mathf.Clamp01(alpha));
-                if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:315", 2.0, "ReportStyleSheet.TryParseColor: returns true (line 315) - inputs (text=" + text + ")"); return true;
+                if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:315", 2.0, "ReportStyleSheet.TryParseColor: returns true (line 315) - inputs (text=" + text + ")"); return true;
             }
-            { bool r = ColorUtility.TryParseHtmlString(trimmed, out color); if (RuleLog.IsOn()) FensaroCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:318", 2.0, "ReportStyleSheet.TryParseColor: returns " + r + " (line 318)"); return r; }
+            { bool r = ColorUtility.TryParseHtmlString(trimmed, out color); if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:318", 2.0, "ReportStyleSheet.TryParseColor: returns " + r + " (line 318)"); return r; }
         }
 
         #endregion

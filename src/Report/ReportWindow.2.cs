@@ -87,7 +87,7 @@ namespace ValheimDiscordRelay.Report
         }
 
         // SECTION 4: UI HELPERS
-        private static Label RowCell(string text, string baseClass, bool right, float width, bool widthIsPercent, string state)
+        private static Label RowCell(string text, string baseClass, bool right, float width = 0f, bool widthIsPercent = false, string state = null)
         {
             if (RuleLog.IsOn()) ModLog.Every("ReportWindow.RowCell", 2, $"ReportWindow.RowCell(text={text}, baseClass={baseClass}, right={right}, width={width}, widthIsPercent={widthIsPercent}, state={state})");
             Label label = MakeLabel(text, baseClass);

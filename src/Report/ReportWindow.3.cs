@@ -1,5 +1,5 @@
 using System;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 using UnityEngine.UIElements;
 using ValheimDiscordRelay.Core;
@@ -334,7 +334,7 @@ namespace ValheimDiscordRelay.Report
             row.Add(RowCell(player.MobKills.ToString("N0", Inv), "vdr-cell", true, ColMobsWidth));
             // The boss count comes from BossesKilledBy, not from the player record itself.
             row.Add(RowCell(BossesKilledBy(player.Name).ToString("N0", Inv), "vdr-cell", true, 124f));
-            row.Add(RowCell(player.Deaths.ToString("N0", Inv), "vdr-cell", true, ColDeathsWidth,
+            row.Add(RowCell(player.Deaths.ToString("N0", Inv), "vdr-cell", true, ColDeathsWidth, false,
                 player.Deaths > 0 ? "vdr-death" : null));
             row.Add(RowCell(Math.Round(player.Damage).ToString("N0", Inv), "vdr-cell", true, ColDamageWidth));
             return row;

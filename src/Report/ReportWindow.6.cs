@@ -5,7 +5,7 @@ using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.UIElements;
 using ValheimDiscordRelay.Core;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace ValheimDiscordRelay.Report;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ValheimDiscordRelay.Core;
-using ValheimDiscordRelay.GUIs;
 using KydlCore.Common;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -504,7 +503,7 @@ namespace ValheimDiscordRelay.Report
         /// <summary>
         /// A fixed 22 px height keeps every row the same size.
         /// </summary>
-        private static VisualElement MakeRow(string cssClass)
+        private static VisualElement MakeRow(string cssClass = null)
         {
             if (RuleLog.IsOn()) ModLog.Every("ReportWindow.MakeRow", 2.0, "ReportWindow.MakeRow(cssClass=" + cssClass + ")");
             VisualElement element = new VisualElement();

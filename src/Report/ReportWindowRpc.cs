@@ -17,6 +17,7 @@ namespace ValheimDiscordRelay.Report
         /// <summary>Registers the two weekly-report handlers. Idempotent.</summary>
         internal static void Register()
         {
+            ReportServerRpc.Register(); // the server's handlers, on a dedicated server too
             ZRoutedRpc rpc = ZRoutedRpc.instance;
             // Registration repeats for each new ZRoutedRpc instance but never runs twice on the
             // same one.

@@ -1,6 +1,6 @@
 using System;
 using ValheimDiscordRelay.Core;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace ValheimDiscordRelay.Server
 {

@@ -2,7 +2,7 @@ using System;
 using ValheimDiscordRelay.Core;
 using System.Net;
 using System.Collections.Concurrent;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace ValheimDiscordRelay.Server
 {

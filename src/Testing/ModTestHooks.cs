@@ -273,14 +273,14 @@ namespace ValheimDiscordRelay.Testing
                 case "Tree": type = HitData.HitType.Tree; break;
                 case "Cart": type = HitData.HitType.Cart; break;
                 case "Boat": type = HitData.HitType.Boat; break;
-                case "Structure": type = HitData.HitType.Structure; break;
-                case "Stalagmite": type = HitData.HitType.Stalagmite; break;
+                case "Structure": type = HitData.HitType.Structural; break;
+                case "Stalagmite": type = HitData.HitType.Stalagtite; break;
                 case "DrawBridge": type = HitData.HitType.DrawBridge; break;
                 case "Turret": type = HitData.HitType.Turret; break;
                 case "Catapult": type = HitData.HitType.Catapult; break;
                 case "Impact": type = HitData.HitType.Impact; break;
-                // Two kinds do not share their HitType name: Swimming maps to Drowning and
-                // AshlandsSea to AshlandsOcean.
+                // Four kinds do not share their HitType name: Structure maps to Structural,
+                // Stalagmite to Stalagtite, Swimming to Drowning and AshlandsSea to AshlandsOcean.
                 case "Swimming": type = HitData.HitType.Drowning; break;
                 case "AshlandsSea": type = HitData.HitType.AshlandsOcean; break;
                 default: return "FAIL: unknown kind " + kind;
