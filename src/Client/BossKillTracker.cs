@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Threading;
 using UnityEngine;
 using ValheimDiscordRelay.Core;
 using ValheimDiscordRelay.Server;
@@ -21,6 +22,7 @@ namespace ValheimDiscordRelay.Client
         private const float ReplySeconds = 10f;   // no answer by then: the last attacker's game cannot record
         private const float HoldSeconds = 120f;   // an announcement never waits longer for its video
         private const float ForgetSeconds = 600f;
+        private const int PostWaitMilliseconds = 5000;
 
         private sealed class Fight
         {
@@ -45,9 +47,12 @@ namespace ValheimDiscordRelay.Client
         // Attacker side: videos the boss owner cancelled, and releases already sent.
         private static readonly HashSet<string> Cancelled = new HashSet<string>(StringComparer.Ordinal);
         private static readonly HashSet<string> Released = new HashSet<string>(StringComparer.Ordinal);
+        // Boss deaths whose embed the server has queued (BossAnnouncer's acknowledgement).
+        private static readonly HashSet<string> Posted = new HashSet<string>(StringComparer.Ordinal);
         private static readonly Queue<KeyValuePair<string, long>> Releases = new Queue<KeyValuePair<string, long>>();
         private static Hit _current;
         private static float _nextSweep;
+        private static int _mainThread;
 
         internal static void BeginDamage(Character character, HitData hit)
         {
@@ -232,7 +237,9 @@ namespace ValheimDiscordRelay.Client
         /// <summary>
         /// The video's upload starts, or it was given up: the announcement may go. remoteOwner 0
         /// means this game holds it; otherwise the boss owner's game does and is told through the
-        /// server. Any thread, any number of times; the next Tick acts on it once.
+        /// server. Any thread, any number of times; the next Tick acts on it once. The first call
+        /// from a worker thread waits (up to 5 s) until the server has the embed queued, so the
+        /// upload that follows comes after the embed.
         /// </summary>
         internal static void ReleaseDeath(string key, long remoteOwner)
         {
@@ -251,6 +258,25 @@ namespace ValheimDiscordRelay.Client
                     if (!Released.Add(key)) return;
                 }
                 Releases.Enqueue(new KeyValuePair<string, long>(key, remoteOwner));
+                if (Thread.CurrentThread.ManagedThreadId == _mainThread) return;
+                DateTime end = DateTime.UtcNow.AddMilliseconds(PostWaitMilliseconds);
+                while (!Posted.Contains(key))
+                {
+                    int left = (int)(end - DateTime.UtcNow).TotalMilliseconds;
+                    if (left <= 0) break;
+                    Monitor.Wait(Sync, left);
+                }
+            }
+        }
+
+        /// <summary>The server has queued (or dropped) the embed of this boss death.</summary>
+        internal static void MarkPosted(string key)
+        {
+            lock (Sync)
+            {
+                if (Posted.Count > 64) Posted.Clear();
+                Posted.Add(key);
+                Monitor.PulseAll(Sync);
             }
         }
 
@@ -267,6 +293,7 @@ namespace ValheimDiscordRelay.Client
 
         internal static void Tick()
         {
+            _mainThread = Thread.CurrentThread.ManagedThreadId;
             ProcessReleases();
             float now = Time.unscaledTime;
             if (now < _nextSweep) return;

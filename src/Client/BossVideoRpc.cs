@@ -32,6 +32,7 @@ namespace ValheimDiscordRelay.Client
             ZRoutedRpc rpc = ZRoutedRpc.instance;
             if (rpc == null || ReferenceEquals(rpc, _registeredOn)) return;
             rpc.Register<ZPackage>(BossAnnouncer.DeathRpc, BossAnnouncer.OnDeathRpc);
+            rpc.Register<ZPackage>(BossAnnouncer.PostedRpc, BossAnnouncer.OnPostedRpc);
             foreach (string name in new[] { AskRpc, AnswerRpc, CancelRpc, ReleaseRpc })
             {
                 string rpcName = name;

@@ -16,6 +16,7 @@ namespace ValheimDiscordRelay.Server
     internal static class BossAnnouncer
     {
         internal const string DeathRpc = "ValheimDiscordRelay.BossDeath.v1";
+        internal const string PostedRpc = "ValheimDiscordRelay.BossPosted.v1";
         private const int MaxPlayers = 64;
         private static readonly HashSet<string> Posted = new HashSet<string>(StringComparer.Ordinal);
 
@@ -34,7 +35,7 @@ namespace ValheimDiscordRelay.Server
         internal static void Send(string key, string boss, string killer, List<KeyValuePair<string, float>> damage)
         {
             ZNet net = ZNet.instance;
-            if (net == null || net.IsServer()) { Post(key, boss, killer, damage); return; }
+            if (net == null || net.IsServer()) { Post(key, boss, killer, damage); Acknowledge(key); return; }
             ZNetPeer server = net.GetServerPeer();
             if (server == null || ZRoutedRpc.instance == null)
             {
@@ -69,8 +70,32 @@ namespace ValheimDiscordRelay.Server
                     damage.Add(new KeyValuePair<string, float>(name, package.ReadSingle()));
                 }
                 Post(key, boss, killer, damage);
+                Acknowledge(key);
             }
             catch (Exception ex) { RelayDiagnostics.Error("Could not read a boss death from peer " + sender + ".", ex); }
+        }
+
+        /// <summary>Tells every game the embed is queued: the game recording the video waits for it.</summary>
+        private static void Acknowledge(string key)
+        {
+            if (string.IsNullOrEmpty(key)) return;
+            if (ZRoutedRpc.instance == null) { BossKillTracker.MarkPosted(key); return; }
+            var package = new ZPackage();
+            package.Write(3);
+            package.Write(key);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, PostedRpc, package);
+        }
+
+        internal static void OnPostedRpc(long sender, ZPackage package)
+        {
+            try
+            {
+                ZNet net = ZNet.instance;
+                ZNetPeer server = net != null && !net.IsServer() ? net.GetServerPeer() : null;
+                if (net == null || (!net.IsServer() && (server == null || server.m_uid != sender)) || package.ReadInt() != 3) return;
+                BossKillTracker.MarkPosted(RelayProtocol.ReadSafeString(package, 64));
+            }
+            catch (Exception ex) { RelayDiagnostics.Error("Could not read a boss announcement notice.", ex); }
         }
 
         private static void Post(string key, string boss, string killer, List<KeyValuePair<string, float>> damage)
