@@ -244,6 +244,8 @@ namespace ValheimDiscordRelay.Report
             lock (Sync)
             {
                 if (string.IsNullOrEmpty(killerKey)) return;
+                // The key may come as an instance key ("Eikthyr@1:2"); the boss object's key is its end.
+                killerKey = killerKey.Substring(killerKey.LastIndexOf('@') + 1);
                 ReportBossKill kill = BossKills.Find(k => MatchesKey(k.InstanceKey, killerKey));
                 if (kill != null) kill.PlayerKills++;
                 else

@@ -10,8 +10,9 @@ using UnityEngine;
 public class Game : MonoBehaviour
 {
     public static Game instance;
-    internal const float RespawnDelay = 10f;
+    internal const float RespawnDelay = 10f, WorldLoadSeconds = 1f;
     private bool m_shuttingDown, m_firstSpawn = true;
+    private float m_loadedAt = -1f;
     internal bool m_shutdownDone;
 
     private void Awake() => instance = this;
@@ -27,7 +28,11 @@ public class Game : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (player == null)
         {
-            if (net.IsServer() || net.GetServerPeer() != null) SpawnPlayer();
+            // A client loads the world from the server (and gets its synced settings) before its player spawns.
+            if (net.IsServer()) SpawnPlayer();
+            else if (net.GetServerPeer() == null) m_loadedAt = -1f;
+            else if (m_loadedAt < 0f) m_loadedAt = Time.unscaledTime + WorldLoadSeconds;
+            else if (Time.unscaledTime >= m_loadedAt) SpawnPlayer();
         }
         else if (player.IsDead() && Time.time - player.m_deathTime >= RespawnDelay)
         {

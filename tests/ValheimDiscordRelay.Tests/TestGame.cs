@@ -123,12 +123,14 @@ namespace ValheimDiscordRelay.Tests
             }
         }
 
-        /// <summary>Runs the command and waits until the host has carried it out.</summary>
-        public void Do(string command, double seconds = 30)
+        /// <summary>Runs the commands and waits until the host has carried them out.</summary>
+        public void Do(params string[] commands)
         {
-            string marker = "wait 0.0" + Guid.NewGuid().ToString("N").Substring(0, 6).Replace('a', '1').Replace('b', '2').Replace('c', '3').Replace('d', '4').Replace('e', '5').Replace('f', '6');
-            Send(command, marker);
-            WaitFor("> " + marker, seconds);
+            int Done() { lock (_lines) return _lines.Count(l => l == "> wait 0"); }
+            int before = Done();
+            Send(commands);
+            Send("wait 0");
+            WaitUntil(() => Done() > before, 60, string.Join(", ", commands));
         }
 
         public void Quit(double seconds = 30)
