@@ -1212,6 +1212,8 @@ namespace ValheimDiscordRelay.Client
             if (_frameEncodeTexture != null)
             {
                 Object.Destroy(_frameEncodeTexture);
+                // Frames of the old size cannot go into one video with the new ones (img2webp refuses it).
+                lock (_sync) _frames.Clear();
             }
             // Same rule as the boss texture: one RGB24 texture reused until the capture size
             // changes.

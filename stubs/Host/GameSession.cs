@@ -115,6 +115,7 @@ namespace Host
                         EngineHost.HoldKeys(args[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)));
                         FramePaced();
                         break;
+                    case "pad": GameHost.RunCommand(args, _print); FramePaced(); break; // held for one frame, as `key`
                     case "cfg": Cfg(string.Join(" ", args.Skip(1))); break;
                     case "hub":
                         if (args.Length > 2 && args[1] == "press") _print(KyHub.Press(string.Join(" ", args.Skip(2))) ? "pressed" : "no such button");

@@ -257,7 +257,7 @@ namespace UnityEngine
             // A cloud drifting across the sky: a game's picture is never still, so frames of a calm scene differ
             // (an encoder merges equal frames, and a clip of equal frames would be one still image).
             int cloudX = (int)(Time.unscaledTime * w / 20f) % (w + w / 5) - w / 5;
-            for (int y = Mathf.Max((int)(h * 0.72f), (int)Mathf.Ceil(horizon)); y < (int)(h * 0.78f); y++)
+            for (int y = Mathf.Max((int)(h * 0.8f), (int)Mathf.Ceil(horizon)); y < (int)(h * 0.86f); y++)
                 for (int x = Math.Max(0, cloudX); x < Math.Min(w, cloudX + w / 5); x++) px[y * w + x] = new Color32(240, 244, 250, 255);
             if (Render == null) return;
             foreach (Action<Color32[], int, int> draw in Render.GetInvocationList())

@@ -10,7 +10,7 @@ using UnityEngine;
 public class Game : MonoBehaviour
 {
     public static Game instance;
-    internal const float RespawnDelay = 10f, WorldLoadSeconds = 1f;
+    internal const float RespawnDelay = 10f, WorldLoadSeconds = 0.5f;
     private bool m_shuttingDown, m_firstSpawn = true;
     private float m_loadedAt = -1f;
     internal bool m_shutdownDone;

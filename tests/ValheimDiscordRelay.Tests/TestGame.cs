@@ -80,9 +80,9 @@ namespace ValheimDiscordRelay.Tests
         private readonly List<string> _lines = new List<string>();
         public string Root { get; }
 
-        public HostProcess(string mode, string name = null, string id = null, int port = 0, string connect = null, string cfg = null, bool noMod = false)
+        public HostProcess(string mode, string name = null, string id = null, int port = 0, string connect = null, string cfg = null, bool noMod = false, string root = null)
         {
-            Root = TestGame.NewRoot(cfg);
+            Root = root ?? TestGame.NewRoot(cfg);
             var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
             foreach (string a in new[] { mode, "--root", Root }) info.ArgumentList.Add(a);
