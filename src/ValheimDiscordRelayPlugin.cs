@@ -158,10 +158,11 @@ namespace ValheimDiscordRelay
 
 				return;
 			}
-			// These two still run on a dedicated server; only the capture, boss and report ticks
+			// These still run on a dedicated server; only the capture, boss and report ticks
 			// below are skipped there.
 			PlayerNotifications.Tick();
 			ReportScheduler.Tick();
+			BossAnnouncer.Tick();
 			try
 			{
 				if (ZNet.instance != null && ZNet.instance.IsDedicated())

@@ -47,7 +47,7 @@ namespace ValheimDiscordRelay.Client
         // Attacker side: videos the boss owner cancelled, and releases already sent.
         private static readonly HashSet<string> Cancelled = new HashSet<string>(StringComparer.Ordinal);
         private static readonly HashSet<string> Released = new HashSet<string>(StringComparer.Ordinal);
-        // Boss deaths whose embed the server has queued (BossAnnouncer's acknowledgement).
+        // Boss deaths whose embed the server has sent (BossAnnouncer's acknowledgement).
         private static readonly HashSet<string> Posted = new HashSet<string>(StringComparer.Ordinal);
         private static readonly Queue<KeyValuePair<string, long>> Releases = new Queue<KeyValuePair<string, long>>();
         private static Hit _current;
@@ -238,7 +238,7 @@ namespace ValheimDiscordRelay.Client
         /// The video's upload starts, or it was given up: the announcement may go. remoteOwner 0
         /// means this game holds it; otherwise the boss owner's game does and is told through the
         /// server. Any thread, any number of times; the next Tick acts on it once. The first call
-        /// from a worker thread waits (up to 5 s) until the server has the embed queued, so the
+        /// from a worker thread waits (up to 5 s) until the server has sent the embed, so the
         /// upload that follows comes after the embed.
         /// </summary>
         internal static void ReleaseDeath(string key, long remoteOwner)
@@ -269,7 +269,7 @@ namespace ValheimDiscordRelay.Client
             }
         }
 
-        /// <summary>The server has queued (or dropped) the embed of this boss death.</summary>
+        /// <summary>The server has sent (or dropped) the embed of this boss death.</summary>
         internal static void MarkPosted(string key)
         {
             lock (Sync)

@@ -82,7 +82,8 @@ namespace ValheimDiscordRelay.Report
                 {
                     _testRequested = false;
                     ReportSchedule.ClearTestSetting();
-                    Send(isTest: true);
+                    if (ReportConfig.On) Send(isTest: true);
+                    else RelayDiagnostics.Warning("[Report] No test report was sent: [General] Enable Weekly Report is off.");
                 }
 
                 float now = UnityEngine.Time.unscaledTime;

@@ -19,6 +19,8 @@ namespace ValheimDiscordRelay.Server
         internal const string PostedRpc = "ValheimDiscordRelay.BossPosted.v1";
         private const int MaxPlayers = 64;
         private static readonly HashSet<string> Posted = new HashSet<string>(StringComparer.Ordinal);
+        // Deaths whose embed Discord has answered (the sender's thread); acknowledged on the main thread.
+        private static readonly Queue<string> Sent = new Queue<string>();
 
         internal static void Initialize()
         {
@@ -35,7 +37,7 @@ namespace ValheimDiscordRelay.Server
         internal static void Send(string key, string boss, string killer, List<KeyValuePair<string, float>> damage)
         {
             ZNet net = ZNet.instance;
-            if (net == null || net.IsServer()) { Post(key, boss, killer, damage); Acknowledge(key); return; }
+            if (net == null || net.IsServer()) { if (!Post(key, boss, killer, damage)) Acknowledge(key); return; }
             ZNetPeer server = net.GetServerPeer();
             if (server == null || ZRoutedRpc.instance == null)
             {
@@ -69,13 +71,23 @@ namespace ValheimDiscordRelay.Server
                     string name = RelayProtocol.ReadSafeString(package, 64);
                     damage.Add(new KeyValuePair<string, float>(name, package.ReadSingle()));
                 }
-                Post(key, boss, killer, damage);
-                Acknowledge(key);
+                if (!Post(key, boss, killer, damage)) Acknowledge(key);
             }
             catch (Exception ex) { RelayDiagnostics.Error("Could not read a boss death from peer " + sender + ".", ex); }
         }
 
-        /// <summary>Tells every game the embed is queued: the game recording the video waits for it.</summary>
+        /// <summary>Every frame, on the server: the embeds sent since are acknowledged.</summary>
+        internal static void Tick()
+        {
+            while (true)
+            {
+                string key;
+                lock (Sent) { if (Sent.Count == 0) return; key = Sent.Dequeue(); }
+                Acknowledge(key);
+            }
+        }
+
+        /// <summary>Tells every game the embed is out (or will not come): the game recording the video waits for it.</summary>
         private static void Acknowledge(string key)
         {
             if (string.IsNullOrEmpty(key)) return;
@@ -98,19 +110,20 @@ namespace ValheimDiscordRelay.Server
             catch (Exception ex) { RelayDiagnostics.Error("Could not read a boss announcement notice.", ex); }
         }
 
-        private static void Post(string key, string boss, string killer, List<KeyValuePair<string, float>> damage)
+        /// <summary>True when the embed is queued: it is acknowledged once Discord has answered, so the video comes after it.</summary>
+        private static bool Post(string key, string boss, string killer, List<KeyValuePair<string, float>> damage)
         {
-            if (!BossConfig.On) return;
+            if (!BossConfig.On) return false;
             string url = BossConfig.WebhookUrl.Value == null ? string.Empty : BossConfig.WebhookUrl.Value.Trim();
             if (url.Length == 0)
             {
                 RelayDiagnostics.Debug("Boss " + boss + " died, but [Boss Death] Server - Webhook URL is empty; no embed was posted.");
-                return;
+                return false;
             }
             lock (Posted)
             {
                 // One embed per boss, whichever games report its death.
-                if (!string.IsNullOrEmpty(key) && !Posted.Add(key)) return;
+                if (!string.IsNullOrEmpty(key) && !Posted.Add(key)) return false;
                 if (Posted.Count > 256) Posted.Clear();
             }
             string name = string.IsNullOrWhiteSpace(boss) ? "A boss" : boss.Trim();
@@ -131,10 +144,13 @@ namespace ValheimDiscordRelay.Server
                 + ",\"fields\":[{\"name\":\"Damage dealt\",\"value\":\"" + DiscordFormatting.JsonEscape(lines.Length > 0 ? lines.ToString() : "No player damage recorded") + "\",\"inline\":false}]"
                 + ",\"timestamp\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) + "\"}]"
                 + ",\"allowed_mentions\":{\"parse\":[]}}";
-            if (!ServerRelay.EnqueueJson(url, json, "boss death (" + name + ")", null, true))
+            if (!ServerRelay.EnqueueJson(url, json, "boss death (" + name + ")", ok => { lock (Sent) Sent.Enqueue(key); }, true))
+            {
                 RelayDiagnostics.Warning("The boss death embed for " + name + " was not queued.");
-            else
-                RelayDiagnostics.Info("Boss death announced: " + name + (string.IsNullOrWhiteSpace(killer) ? "." : ", killed by " + killer + "."));
+                return false;
+            }
+            RelayDiagnostics.Info("Boss death announced: " + name + (string.IsNullOrWhiteSpace(killer) ? "." : ", killed by " + killer + "."));
+            return true;
         }
     }
 }

@@ -114,6 +114,7 @@ namespace Host
                     case "key":
                         EngineHost.HoldKeys(args[1].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)));
                         FramePaced();
+                        FramePaced(); // let go, so the same key typed again is a new press
                         break;
                     case "pad": GameHost.RunCommand(args, _print); FramePaced(); break; // held for one frame, as `key`
                     case "cfg": Cfg(string.Join(" ", args.Skip(1))); break;

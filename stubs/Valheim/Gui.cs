@@ -303,7 +303,7 @@ public class Localization
         { "item_sword_iron", "Iron sword" }, { "item_sword_bronze", "Bronze sword" }, { "item_axe_bronze", "Bronze axe" },
         { "item_axe_flint", "Flint axe" }, { "item_club", "Club" }, { "item_mace_iron", "Iron mace" },
         { "item_knife_flint", "Flint knife" }, { "item_spear_bronze", "Bronze spear" }, { "item_bow", "Crude bow" },
-        { "item_bow_finewood", "Finewood bow" }, { "item_atgeir_iron", "Iron atgeir" }, { "item_torch", "Torch" },
+        { "item_bow_finewood", "Finewood bow" }, { "item_atgeir_iron", "Iron atgeir" }, { "item_torch", "Torch" }, { "item_unarmed", "Unarmed" },
     };
 
     /// <summary>Replaces each $token with its English; unknown tokens stay as they are.</summary>

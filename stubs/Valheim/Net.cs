@@ -266,7 +266,18 @@ public class ZNet : MonoBehaviour
         peer.m_rpc.Register<ZPackage>("Disconnect", (rpc, pkg) => Disconnect(peer));
         peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) =>
             ZRoutedRpc.instance?.Route(pkg.ReadLong(), pkg.ReadLong(), pkg.ReadString(), pkg.ReadByteArray(), peer));
-        if (!m_isServer) peer.m_rpc.Invoke("PeerInfo", PeerInfoPackage());
+        if (m_isServer) return;
+        peer.m_rpc.Register<int>("Error", (rpc, status) => RPC_Error(peer, status));
+        peer.m_rpc.Invoke("PeerInfo", PeerInfoPackage());
+    }
+
+    /// <summary>The server refused this game (3 = ConnectionStatus.ErrorVersion): the player is told why,
+    /// and the game leaves and does not try again, as it goes back to the menu.</summary>
+    private void RPC_Error(ZNetPeer peer, int status)
+    {
+        System.Console.WriteLine("[Net] Connection failed: " + (status == 3 ? "Incompatible version" : "error " + status));
+        GameHost.s_connect = "";
+        Disconnect(peer);
     }
 
     private ZPackage PeerInfoPackage()

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -26,9 +25,15 @@ namespace ValheimDiscordRelay.Tests
                 CaptureChecks.Respawn(game);
                 game.Run(CaptureChecks.VideoSettings(discord.Url("deaths")));
                 game.Run("cfg Chat/Server - Webhook URL=" + discord.Url("chat"), "wait 2.5");
-                var clock = Stopwatch.StartNew();
+                float diedAt = UnityEngine.Time.unscaledTime;
                 game.Run("die tree");
-                game.RunUntil(() => discord.To("deaths").Count == 1, 20, "the death video");
+                float shoutAt = 0f;
+                game.RunUntil(() =>
+                {
+                    if (shoutAt == 0f && console.Text.Contains("[Chat] Astrid: ")) shoutAt = UnityEngine.Time.unscaledTime;
+                    return shoutAt > 0f && discord.To("deaths").Count == 1;
+                }, 20, "the death shout and video");
+                Assert.InRange(shoutAt - diedAt, 4.9f, 6f);
                 var death = discord.To("deaths")[0];
                 Assert.Equal("Astrid", death.Username);
                 string quote = DeathQuoteLists.For(DeathQuoteKind.Tree).Quotes.Select(q => q.Replace("{Player.name}", "Astrid"))
@@ -47,9 +52,7 @@ namespace ValheimDiscordRelay.Tests
                     Assert.True(CaptureChecks.IsGround(last.GetPixel(240, 3)), "the last frame does not look down");
                 }
 
-                game.RunUntil(() => console.Text.Contains("[Chat] Astrid: " + quote), 10, "the death shout");
-                Assert.InRange(clock.Elapsed.TotalSeconds, 4.5, 8);
-                Assert.DoesNotContain(discord.To("chat"), m => m.Content.Contains(quote));
+                Assert.Contains("[Chat] Astrid: " + quote, console.Text);
 
                 CaptureChecks.Respawn(game);
                 game.Run("die fall");
@@ -59,6 +62,7 @@ namespace ValheimDiscordRelay.Tests
                 Assert.Contains("Fall damage", repeat.Content);
                 Assert.Contains("Astrid died again in a very short time", repeat.Content);
                 Assert.Contains("No video recording of this unfortunate death", repeat.Content);
+                Assert.DoesNotContain(discord.To("chat"), m => m.Content.Contains(quote));
             }
             finally
             {
@@ -125,12 +129,16 @@ namespace ValheimDiscordRelay.Tests
         public static readonly string[] DefaultVideoSettings = VideoSettings("").Select(c => c.Replace("480x270", "960x540")
             .Replace("FPS=20", "FPS=30").Replace("Duration=2", "Duration=4")).ToArray();
 
-        /// <summary>Waits for the local player to be alive; the game's 10 s respawn delay runs on scaled time.</summary>
+        /// <summary>
+        /// Waits for the local player to be alive (the game's 10 s respawn delay runs on scaled time), then a few
+        /// frames: the plug-in takes up a new player on its next frame, and a hit before that is not its death.
+        /// </summary>
         public static void Respawn(TestGame game)
         {
             UnityEngine.Time.timeScale = 40f;
             try { game.RunUntil(() => Player.m_localPlayer != null && !Player.m_localPlayer.IsDead(), 10, "the respawn"); }
             finally { UnityEngine.Time.timeScale = 1f; }
+            game.Run("wait 0.2");
         }
 
         /// <summary>Canvas size, frame count and total duration of an animated WebP, read from its RIFF chunks.</summary>
