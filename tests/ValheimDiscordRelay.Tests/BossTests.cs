@@ -68,7 +68,8 @@ namespace ValheimDiscordRelay.Tests
                 string line = lines().Single();
                 Assert.Contains(BossShoutQuotes.Pool.Quotes, q => line == "[Chat] Astrid: " + q.Replace("{Boss}", "Eikthyr"));
 
-                game.Run("cfg Boss Death/Client - Game Chat Message=false", "spawn Eikthyr", "hit Eikthyr 500");
+                // A game makes one boss video at a time: the first is done a moment after its upload.
+                game.Run("wait 1", "cfg Boss Death/Client - Game Chat Message=false", "spawn Eikthyr", "hit Eikthyr 500");
                 game.RunUntil(() => discord.To("boss").Count == 4, 30, "the second embed and video");
                 Assert.Single(lines());
 
