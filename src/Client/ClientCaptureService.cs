@@ -2241,7 +2241,7 @@ namespace ValheimDiscordRelay.Client
                     return "unknown";
                 }
                 FieldInfo instanceField = hudType.GetField("instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                object hud = instanceField != null ? instanceField.GetValue(null) : hudType.GetProperty("instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null, null);
+                object hud = instanceField != null ? instanceField.GetValue(null) : null;
                 if (hud == null)
                 {
                     return "no HUD";
