@@ -86,12 +86,15 @@ namespace ValheimDiscordRelay.Tests
         public void WorkerWaitsOutRateLimitsKeepsOrderAndDropsARefusedName()
         {
             using var discord = new TestDiscord(rate: 5, refuseName: "Refused");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             var worker = new WebhookWorker();
             worker.Start();
             for (int i = 0; i < 12; i++) worker.Enqueue(discord.Url("r"), "Bjorn", "line " + i);
             var refused = new WebhookItem { WebhookUrl = discord.Url("n"), Username = "Refused", Content = "named", Label = "t" };
             worker.Enqueue(refused);
             worker.Stop(30000);
+            // At least Server - Minimum Send Interval Ms (250) between the 13 requests, retries aside.
+            Assert.True(clock.ElapsedMilliseconds >= 12 * 250, clock.ElapsedMilliseconds + " ms");
             Assert.Equal(Enumerable.Range(0, 12).Select(i => "line " + i), discord.To("r").Select(m => m.Content));
             Assert.True(refused.NameFallbackUsed);
             Assert.Null(discord.To("n").Single().Username);

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
 using HarmonyLib;
+using ValheimDiscordRelay.Client;
+using ValheimDiscordRelay.Report;
 using Xunit;
 
 namespace ValheimDiscordRelay.Tests
@@ -36,6 +38,43 @@ namespace ValheimDiscordRelay.Tests
             Assert.False(features.IsRunning(WeeklyReportFeature.FeatureId));
             game.Run("cfg General/Enable Mod=true", "wait 0.2");
             Assert.True(features.IsRunning(ScreenshotsFeature.FeatureId));
+        }
+
+        [Fact]
+        public void DerivedSwitchesNeedTheSyncedSwitchTheClientSwitchAndForScreenshotKindsAWebhook()
+        {
+            var game = TestGame.Shared;
+            try
+            {
+                Assert.False(ClientConfig.ScreenshotKindActive(ScreenshotMode.HudHidden));
+                game.Run("cfg Screenshots/Server - Webhook URL= http://global ");
+                Assert.Equal("http://global", ClientConfig.ScreenshotWebhookFor(ScreenshotMode.HudAndPlayerHidden));
+                Assert.True(ClientConfig.ScreenshotKindActive(ScreenshotMode.HudHidden));
+                game.Run("cfg Screenshots/Server - HUD Hidden Webhook URL=http://hud");
+                Assert.Equal("http://hud", ClientConfig.ScreenshotWebhookFor(ScreenshotMode.HudHidden));
+                Assert.Equal("http://global", ClientConfig.ScreenshotWebhookFor(ScreenshotMode.Normal));
+                game.Run("cfg Screenshots/Client - HUD Hidden Enabled=false");
+                Assert.False(ClientConfig.ScreenshotKindActive(ScreenshotMode.HudHidden));
+                Assert.True(ClientConfig.ScreenshotKindActive(ScreenshotMode.Normal));
+                game.Run("cfg Screenshots/Client - Enabled=false");
+                Assert.False(ClientConfig.ScreenshotKindActive(ScreenshotMode.Normal));
+
+                game.Run("cfg Player Deaths/Client - Video Enabled=false");
+                Assert.True(ClientConfig.DeathsActive);
+                Assert.False(ClientConfig.DeathVideoActive);
+                game.Run("cfg Chat/Client - Enabled=false", "cfg Weekly Report/Server - Window Enabled=false");
+                Assert.False(ClientConfig.ChatOn);
+                Assert.True(ReportConfig.On);
+                Assert.False(ReportConfig.WindowOn);
+                game.Run("cfg General/Enable Mod=false");
+                Assert.False(ClientConfig.DeathsActive || ReportConfig.On || ReportConfig.ClientOn || BossConfig.On || PlayerNotificationConfig.On);
+            }
+            finally
+            {
+                game.Run("cfg General/Enable Mod=true", "cfg Screenshots/Server - Webhook URL=", "cfg Screenshots/Server - HUD Hidden Webhook URL=",
+                    "cfg Screenshots/Client - HUD Hidden Enabled=true", "cfg Screenshots/Client - Enabled=true", "cfg Player Deaths/Client - Video Enabled=true",
+                    "cfg Chat/Client - Enabled=true", "cfg Weekly Report/Server - Window Enabled=true", "wait 0.2");
+            }
         }
 
         [Fact]
