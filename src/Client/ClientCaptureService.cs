@@ -1499,7 +1499,8 @@ namespace ValheimDiscordRelay.Client
                     ? DeathMessageBuilder.WrapForDiscord(sender.Replace("`", "'") + " got killed by Unknown.")
                     : discordText;
                 RelayDiagnostics.Info("[Player Deaths] Client - Video Enabled is off; sending the death message without a video.");
-                SendDeathMessageOnly(sender, text);
+                // The request runs off the main thread, so a slow webhook does not freeze the game.
+                ThreadPool.QueueUserWorkItem(_ => SendDeathMessageOnly(sender, text));
                 return;
             }
             float now = Time.unscaledTime;
@@ -1519,7 +1520,7 @@ namespace ValheimDiscordRelay.Client
                 string repeatText = quote.Trim() + "\n" + safeName
                     + " died again in a very short time, maybe fight an enemy of your size: T.W.I.G.\nNo video recording of this unfortunate death will be presented.";
                 RelayDiagnostics.Info("Repeat death detected within the 30-second death-video window; sending message only.");
-                SendDeathMessageOnly(playerName, DeathMessageBuilder.WrapForDiscord(repeatText));
+                ThreadPool.QueueUserWorkItem(_ => SendDeathMessageOnly(playerName, DeathMessageBuilder.WrapForDiscord(repeatText)));
                 return;
             }
             DebugLog("Death detected. Player='" + playerName + "', Message='" + gameText + "'.");

@@ -710,8 +710,10 @@ namespace ValheimDiscordRelay.Report
                     continue;
                 }
                 // The first colon splits name from value, so a value may contain further colons.
-                // Names are lowercased; values keep their case here.
-                string name = piece.Substring(0, colon).Trim().ToLowerInvariant();
+                // Property names are lowercased; variable names keep their case, since var()
+                // looks them up case-sensitively. Values keep their case here.
+                string name = piece.Substring(0, colon).Trim();
+                name = name.StartsWith("--", StringComparison.Ordinal) ? name : name.ToLowerInvariant();
                 string value = piece.Substring(colon + 1).Trim();
                 result.Add(new KeyValuePair<string, string>(name, value));
                 lines.Add(at);
@@ -818,8 +820,12 @@ namespace ValheimDiscordRelay.Report
                 // Only the leftmost var() is replaced per pass, and the result is searched again
                 // on the next pass, so a variable whose value holds another var() also resolves.
                 // The pass limit stops a self-reference such as "--a: var(--a)", which ends as
-                // null.
+                // null; a value left without var() after the last pass is resolved.
                 value = value.Substring(0, at) + replacement + value.Substring(close + 1);
+            }
+            if (value.IndexOf("var(", StringComparison.Ordinal) < 0)
+            {
+                return value;
             }
             if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ResolveVariables:310", 2.0, "ReportStyleSheet.ResolveVariables: returns null (line 310) - inputs (value=" + value + ")"); return null;
         }

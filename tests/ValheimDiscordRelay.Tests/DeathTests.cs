@@ -93,6 +93,15 @@ namespace ValheimDiscordRelay.Tests
                 game.RunUntil(() => console.Text.Contains("[Chat] Astrid: "), 10, "the death shout");
                 Assert.Single(console.Text.Split('\n'), l => l.StartsWith("[Chat] Astrid: "));
                 Assert.Single(discord.Server.Messages);
+
+                // A death webhook that never answers does not hold up the game.
+                using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                silent.Start();
+                CaptureChecks.Respawn(game);
+                game.Run("cfg Player Deaths/Server - Webhook URL=http://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port + "/api/webhooks/1/t");
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                game.Run("die fall", "wait 0.2");
+                Assert.InRange(watch.Elapsed.TotalSeconds, 0, 3);
             }
             finally
             {

@@ -126,7 +126,8 @@ namespace ValheimDiscordRelay.Tests
                 Assert.Contains(".vdr-diamond", Dump());
                 Assert.Contains("\"Green = online    Gold = you\"", Dump());
 
-                File.AppendAllText(path, "\n.vdr-legend { display: none; }\n");
+                // A variable is found under the spelling it was given.
+                File.AppendAllText(path, "\n:root { --legendDisplay: none; }\n.vdr-legend { display: var(--legendDisplay); }\n");
                 File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(5));
                 game.Run("key Escape", "key Home");
                 Assert.True(Shown);
