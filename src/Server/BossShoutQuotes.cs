@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Concurrent;
 using ValheimDiscordRelay.Core;
 namespace ValheimDiscordRelay.Server
 {

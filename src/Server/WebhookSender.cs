@@ -1,7 +1,5 @@
 using System;
 using ValheimDiscordRelay.Core;
-using System.Net;
-using System.Collections.Concurrent;
 using KydlCore.Common;
 
 namespace ValheimDiscordRelay.Server
