@@ -30,8 +30,8 @@ namespace ValheimDiscordRelay.Server
                 // Errors are logged as a warning and not thrown out of the setting-change event.
                 try
                 {
-                    ZNet n = ZNet.instance;
-                    if (n != null) { Apply(n.IsServer()); }
+                    ZNet net = ZNet.instance;
+                    if (net != null) { Apply(net.IsServer()); }
                 }
                 catch (Exception e)
                 {
