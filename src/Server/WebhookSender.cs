@@ -39,12 +39,12 @@ namespace ValheimDiscordRelay.Server
             // The callback is copied and the field cleared before it runs. A second Complete then
             // finds null and returns, so the callback runs at most once, even if it throws or
             // calls Complete again.
-            var cb = item.OnComplete;
-            if (cb == null) { if (RuleLog.IsOn()) { ModLog.Every("Item.Complete:116", 2.0, $"Item.Complete: returns (line 116) - inputs (item={item}, success={success})"); } return; }
+            var callback = item.OnComplete;
+            if (callback == null) { if (RuleLog.IsOn()) { ModLog.Every("Item.Complete:116", 2.0, $"Item.Complete: returns (line 116) - inputs (item={item}, success={success})"); } return; }
             item.OnComplete = null;
             // A throwing callback is logged and swallowed, so CompleteAll still reaches the
             // remaining items.
-            try { cb(success); }
+            try { callback(success); }
             catch (Exception e) { if (RuleLog.IsOn()) { RuleLog.Verbose("WebhookRules.121: caught " + e.GetType().FullName + ": " + e.Message); }
             RelayDiagnostics.Warning("A delivery callback failed: " + e.Message); }
         }
