@@ -363,7 +363,7 @@ namespace ValheimDiscordRelay.Server
                 return 0;
             }
 
-            int _ret0 = 0;
+            int changed = 0;
             // While this is set, OnSettingChanged ignores the writes below. A value received from
             // elsewhere is therefore never queued as a local change and sent back. The finally
             // block clears it even when a read throws partway through.
@@ -384,7 +384,7 @@ namespace ValheimDiscordRelay.Server
                     if (entry.GetSerializedValue() == value) { continue; }
 
                     entry.SetSerializedValue(value);
-                    _ret0++;
+                    changed++;
                 }
             }
             finally
@@ -392,8 +392,8 @@ namespace ValheimDiscordRelay.Server
                 _applying = false;
             }
 
-            KydlCore.Common.ModLog.Verbose("AdminSettingsChannel: " + _ret0 + " setting(s) changed " + source);
-            return _ret0;
+            KydlCore.Common.ModLog.Verbose("AdminSettingsChannel: " + changed + " setting(s) changed " + source);
+            return changed;
         }
     }
 }
