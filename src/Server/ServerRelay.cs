@@ -194,14 +194,14 @@ namespace ValheimDiscordRelay.Server
                 {
                     if (!string.Equals(ClientTextUtils.SanitizeUsername(player.Value), name, StringComparison.OrdinalIgnoreCase)) continue;
                     same.Add(player.Key);
-                    int n;
-                    if (Numbers.TryGetValue(player.Key, out n) && !taken.Add(n)) Numbers.Remove(player.Key);
+                    int number;
+                    if (Numbers.TryGetValue(player.Key, out number) && !taken.Add(number)) Numbers.Remove(player.Key);
                 }
                 if (!same.Contains(uid))
                 {
                     same.Add(uid);
-                    int n;
-                    if (Numbers.TryGetValue(uid, out n) && taken.Contains(n)) Numbers.Remove(uid);
+                    int number;
+                    if (Numbers.TryGetValue(uid, out number) && taken.Contains(number)) Numbers.Remove(uid);
                 }
                 foreach (long key in same)
                 {
