@@ -2,13 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Text.RegularExpressions;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using KydlCore.Common;
-using UnityEngine;
-using UnityEngine.SceneManagement;
-using Logger = BepInEx.Logging.Logger;
 
 namespace ValheimDiscordRelay
 {

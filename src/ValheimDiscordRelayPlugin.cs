@@ -6,7 +6,6 @@ using ValheimDiscordRelay.Bootstrap;
 using ValheimDiscordRelay.Client;
 using ValheimDiscordRelay.Server;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using ValheimDiscordRelay.Core;
 using KydlCore.Common;

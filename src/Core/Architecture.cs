@@ -1,8 +1,5 @@
-using ValheimDiscordRelay.Testing;
-using ValheimDiscordRelay.Presentation.Hub.Registration;
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 
 namespace ValheimDiscordRelay.Core

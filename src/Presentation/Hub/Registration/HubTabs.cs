@@ -1,7 +1,6 @@
 using BepInEx.Configuration;
 using KydlCore.Common;
 using KydlCore.Features.Hub.Contracts;
-using UnityEngine;
 namespace ValheimDiscordRelay.Presentation.Hub.Registration
 {
     /// <summary>Registers and removes this mod's Hub page: its title, the
