@@ -88,13 +88,13 @@ namespace ValheimDiscordRelay.Testing
         {
             // Any mode other than 1 or 2, including out-of-range values, selects the
             // normal-screenshot entry.
-            var field = mode == 2 ? Client.ClientConfig.ScreenshotHudPlayerHiddenEnabled
+            var entry = mode == 2 ? Client.ClientConfig.ScreenshotHudPlayerHiddenEnabled
                       : mode == 1 ? Client.ClientConfig.ScreenshotHudHiddenEnabled
                       :             Client.ClientConfig.ScreenshotNormalEnabled;
-            field.Value = on != 0;
+            entry.Value = on != 0;
             // Value is read back rather than echoing on, so the result shows what the config entry
             // holds after the set.
-            return field.Value ? 1 : 0;
+            return entry.Value ? 1 : 0;
         }
 
         [TestHook("valheimdiscordrelay.kindActive")]
@@ -130,13 +130,13 @@ namespace ValheimDiscordRelay.Testing
         {
             if (Player.m_localPlayer == null)
                 return -1;
-            int n = 0;
+            int count = 0;
             // GetComponentsInChildren(false) skips inactive objects and the loop counts only
             // enabled renderers, so a fully hidden player reads 0 while a missing player reads -1.
-            foreach (var r in Player.m_localPlayer.GetComponentsInChildren<UnityEngine.Renderer>(false))
-                if (r.enabled)
-                    n++;
-            return n;
+            foreach (var renderer in Player.m_localPlayer.GetComponentsInChildren<UnityEngine.Renderer>(false))
+                if (renderer.enabled)
+                    count++;
+            return count;
         }
 
         /// <summary>1 when the EnableMod checkbox is on, 0 when off, -1 when the
@@ -152,12 +152,12 @@ namespace ValheimDiscordRelay.Testing
         // Live tests post to the webhook held by VDR_TEST_WEBHOOK; null when unset.
         private static string LiveWebhook()
         {
-            string file = Environment.GetEnvironmentVariable("VDR_TEST_WEBHOOK");
-            if (string.IsNullOrWhiteSpace(file))
+            string url = Environment.GetEnvironmentVariable("VDR_TEST_WEBHOOK");
+            if (string.IsNullOrWhiteSpace(url))
                 return null;
             // Trimmed so stray whitespace or a trailing newline in the variable does not become
             // part of the webhook URL.
-            return file.Trim();
+            return url.Trim();
         }
 
         /// <summary>Requests a clip recording and upload. Returns 1 when the recording
@@ -287,7 +287,7 @@ namespace ValheimDiscordRelay.Testing
             }
             // Enum.Parse throws for a kind the switch accepts but DeathQuoteKind lacks, so every
             // case label must also be a DeathQuoteKind name.
-            var expect = (Client.DeathQuoteKind)Enum.Parse(typeof(Client.DeathQuoteKind), kind);
+            var expectedKind = (Client.DeathQuoteKind)Enum.Parse(typeof(Client.DeathQuoteKind), kind);
             var player = Player.m_localPlayer;
             // The player's own last hit is stashed and cleared, so the builder sees only the hit
             // made here.
@@ -313,7 +313,7 @@ namespace ValheimDiscordRelay.Testing
             // A "{" left in the text means a placeholder was not filled.
             if (message.Game.Contains("{"))
                 return "FAIL: unfilled placeholder: " + message.Game;
-            var own = Client.DeathQuoteLists.For(expect).Quotes;
+            var own = Client.DeathQuoteLists.For(expectedKind).Quotes;
             foreach (var quote in own)
                 if (quote.Replace("{Player.name}", "Tester") == message.Game)
                 {
