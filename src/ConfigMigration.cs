@@ -32,10 +32,10 @@ namespace ValheimDiscordRelay
 				if (orphaned.Contains(entry))
 				{
 					// A non-string or unparseable value moves on to the next pair.
-					var valStr = ((orphaned[entry] as string) ?? "").Trim();
-					if (bool.TryParse(valStr, out var val))
+					var text = ((orphaned[entry] as string) ?? "").Trim();
+					if (bool.TryParse(text, out var value))
 					{
-						{ var __ret0 = val; if (RuleLog.IsOn()) ModLog.Verbose($"ConfigMigration.Old: returns {__ret0} (line 86)"); return __ret0; }
+						{ var __ret0 = value; if (RuleLog.IsOn()) ModLog.Verbose($"ConfigMigration.Old: returns {__ret0} (line 86)"); return __ret0; }
 					}
 				}
 			}

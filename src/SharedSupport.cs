@@ -587,7 +587,7 @@ namespace ValheimDiscordRelay
             // A name shorter than 4 characters is always treated as readable text, so "Bat" and
             // "Lox" pass through unchanged.
             if (text.Length < 4) { if (ValheimDiscordRelay.Core.RuleLog.IsOn()) { KydlCore.Common.ModLog.Every("EnglishNames.LooksLikePrefabName:309", 2.0, "EnglishNames.LooksLikePrefabName: returns false (line 309) - inputs (text=" + text + ")"); } return false; }
-            bool bind = false;
+            bool camelJoin = false;
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
@@ -598,9 +598,9 @@ namespace ValheimDiscordRelay
                 if (!char.IsLetterOrDigit(c)) { if (ValheimDiscordRelay.Core.RuleLog.IsOn()) { KydlCore.Common.ModLog.Every("EnglishNames.LooksLikePrefabName:319", 2.0, "EnglishNames.LooksLikePrefabName: returns false (line 319) - inputs (text=" + text + ")"); } return false; }
                 // A CamelCase join is a capital after a non-capital, so "BarrelFruit" and "Item2X"
                 // count, while "Troll" and "TROLL" do not.
-                if (i > 0 && char.IsUpper(c) && !char.IsUpper(text[i - 1])) { bind = true; }
+                if (i > 0 && char.IsUpper(c) && !char.IsUpper(text[i - 1])) { camelJoin = true; }
             }
-            var __r_19 = bind;
+            var __r_19 = camelJoin;
             if (ValheimDiscordRelay.Core.RuleLog.IsOn())
             {
                 KydlCore.Common.ModLog.Every("EnglishNames.LooksLikePrefabName:325", 2.0, "EnglishNames.LooksLikePrefabName: returns " + __r_19 + " (line 325)");
