@@ -89,15 +89,15 @@ namespace ValheimDiscordRelay.Core
         /// and long text is cut with its full length shown.</summary>
         public static string Shown(object value)
         {
-            var s = value == null ? "null" : value.ToString();
+            var text = value == null ? "null" : value.ToString();
             // "\r\n" is replaced first, so a Windows line break folds to one " | " rather than
             // two.
-            s = s.Replace("\r\n", " | ").Replace("\n", " | ").Replace("\r", " | ")
+            text = text.Replace("\r\n", " | ").Replace("\n", " | ").Replace("\r", " | ")
                 .Replace("CHECK OFF", "CHECK_OFF");
             // A 200-character value becomes its first 160 characters followed by "... (200
             // chars)".
-            return s.Length <= 160 ? s
-                : s.Substring(0, 160) + "... (" + s.Length + " chars)";
+            return text.Length <= 160 ? text
+                : text.Substring(0, 160) + "... (" + text.Length + " chars)";
         }
     }
 }

@@ -21,9 +21,9 @@ namespace ValheimDiscordRelay.Presentation.Hub.Registration
                 "Valheim Discord Relay", null);
             Client.ScreenshotHubPage.Register("com.velvemex.ValheimDiscordRelay", config, service);
             // The result comes from this presence check, not from the Register call.
-            bool has = KyHub.HasTab("com.velvemex.ValheimDiscordRelay", SettingsId);
-            ModLog.Verbose("HubTabs: settings tab " + (has ? "registered" : "FAILED"));
-            return has;
+            bool registered = KyHub.HasTab("com.velvemex.ValheimDiscordRelay", SettingsId);
+            ModLog.Verbose("HubTabs: settings tab " + (registered ? "registered" : "FAILED"));
+            return registered;
         }
 
         /// <summary>Removes the screenshot panel and the settings tab, and reports
