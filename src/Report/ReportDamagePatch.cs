@@ -1,5 +1,4 @@
 using HarmonyLib;
-using ValheimDiscordRelay.Core;
 
 namespace ValheimDiscordRelay.Report
 {

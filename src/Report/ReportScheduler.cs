@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using KydlCore.Common;
 using ValheimDiscordRelay.Core;
 using ValheimDiscordRelay.Server;
 

@@ -1,6 +1,5 @@
 using System;
 using ValheimDiscordRelay.Core;
-using ValheimDiscordRelay.Server;
 
 namespace ValheimDiscordRelay.Report
 {

@@ -2,7 +2,6 @@ namespace ValheimDiscordRelay.Report
 {
 	using System;
 	using System.Collections.Generic;
-	using ValheimDiscordRelay.Core;
 
 
 

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using ValheimDiscordRelay.Client;
-using ValheimDiscordRelay.Core;
 using ValheimDiscordRelay.Server;
 
 namespace ValheimDiscordRelay.Report
