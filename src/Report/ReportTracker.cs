@@ -1371,16 +1371,16 @@ namespace ValheimDiscordRelay.Report
                 RuleLog.Trace("ReportTracker.ResolveWeaponFromZdo:68", "ReportTracker.ResolveWeaponFromZdo: returns null (line 68) - inputs (attackerId={0})", attackerId);
                 return null;
             }
-            ZDO hand = man.GetZDO(attackerId);
-            if (hand == null)
+            ZDO attackerZdo = man.GetZDO(attackerId);
+            if (attackerZdo == null)
             {
                 RuleLog.Trace("ReportTracker.ResolveWeaponFromZdo:72", "ReportTracker.ResolveWeaponFromZdo: returns null (line 72) - inputs (attackerId={0})", attackerId);
                 return null;
             }
 
             // 0 is the default when the key is missing and means nothing is held.
-            int right = hand.GetInt(ZDOVars.s_rightItem, 0);
-            int left = hand.GetInt(ZDOVars.s_leftItem, 0);
+            int right = attackerZdo.GetInt(ZDOVars.s_rightItem, 0);
+            int left = attackerZdo.GetInt(ZDOVars.s_leftItem, 0);
             // The right hand wins; the left is used only when the right gives no weapon name.
             string weaponName = WeaponNameFromHash(right) ?? WeaponNameFromHash(left);
             if (weaponName != null)
