@@ -171,7 +171,7 @@ namespace ValheimDiscordRelay.Report
         /// string. Players with empty names are skipped. For example, four players tied at 3 deaths
         /// give "A, B, C +1 more".
         /// </summary>
-        internal static string MostDeathsBy(List<ReportPlayer> players, string mob, Func<ReportPlayer, Dictionary<string, int>> counts)
+        internal static string MostDeathsBy(List<ReportPlayer> players, string key, Func<ReportPlayer, Dictionary<string, int>> counts)
         {
             int bestValue = 0;
             var bestNames = new List<string>();
@@ -179,7 +179,7 @@ namespace ValheimDiscordRelay.Report
             {
                 if (string.IsNullOrEmpty(player.Name)) continue;
                 int value;
-                if (!counts(player).TryGetValue(mob, out value) || value <= 0) continue;
+                if (!counts(player).TryGetValue(key, out value) || value <= 0) continue;
                 // Clearing before the equality test lets a new maximum also add its own name.
                 if (value > bestValue) { bestValue = value; bestNames.Clear(); }
                 if (value == bestValue) bestNames.Add(player.Name);
