@@ -1,4 +1,3 @@
-using HarmonyLib;
 using ValheimDiscordRelay.Core;
 
 namespace ValheimDiscordRelay.Client

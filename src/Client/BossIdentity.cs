@@ -1,9 +1,5 @@
 using System;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using KydlCore.Common;
-using UnityEngine;
 using ValheimDiscordRelay.Core;
 using ValheimDiscordRelay.Server;
 

@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using KydlCore.Common;
-using ValheimDiscordRelay.Core;
 
 namespace ValheimDiscordRelay.Client
 {

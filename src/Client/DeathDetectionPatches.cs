@@ -1,7 +1,5 @@
 using HarmonyLib;
 using KydlCore.Common;
-using UnityEngine;
-using ValheimDiscordRelay.Client;
 using ValheimDiscordRelay.Core;
 
 namespace ValheimDiscordRelay.Client

@@ -1,5 +1,3 @@
-using ValheimDiscordRelay.Core;
-
 namespace ValheimDiscordRelay.Client;
 
 /// <summary>
