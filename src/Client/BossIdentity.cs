@@ -17,7 +17,7 @@ namespace ValheimDiscordRelay.Client
         {
             if (RuleLog.IsOn()) ModLog.Every("HitState.IsTrackableBoss", 2, string.Format("HitState.IsTrackableBoss(character={0})", (object)character));
             // Players never count, whatever IsBoss would report for them.
-            if (character == null || (object)character is Player) {
+            if (character == null || character is Player) {
                 if (RuleLog.IsOn()) ModLog.Every("HitState.IsTrackableBoss:256", 2, string.Format("HitState.IsTrackableBoss: returns false (line 256) - inputs (character={0})", (object)character));
                 return false;
             }
