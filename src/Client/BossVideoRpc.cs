@@ -35,8 +35,7 @@ namespace ValheimDiscordRelay.Client
             rpc.Register<ZPackage>(BossAnnouncer.PostedRpc, BossAnnouncer.OnPostedRpc);
             foreach (string name in new[] { AskRpc, AnswerRpc, CancelRpc, ReleaseRpc })
             {
-                string rpcName = name;
-                rpc.Register<ZPackage>(rpcName, (sender, package) => Receive(rpcName, sender, package));
+                rpc.Register<ZPackage>(name, (sender, package) => Receive(name, sender, package));
             }
             _registeredOn = rpc;
             Routes.Clear();
