@@ -117,7 +117,7 @@ namespace ValheimDiscordRelay.Client
             // "@" keeps Discord from treating these as mass mentions. Replace is case-sensitive,
             // so only these exact lowercase forms are changed. Trim runs last and also removes
             // spaces left by leading or trailing line breaks.
-            string r = value
+            string cleaned = value
                 .Replace("\r", " ")
                 .Replace("\n", " ")
                 .Replace("@everyone", "@\u200beveryone")
@@ -125,7 +125,7 @@ namespace ValheimDiscordRelay.Client
                 .Trim();
 
             // Long names are cut to 80 characters with an ellipsis.
-            string result = TextLimit.WithEllipsis(r, 80);
+            string result = TextLimit.WithEllipsis(cleaned, 80);
             if (RuleLog.IsOn())
             {
                 ModLog.Every("ClientTextUtils.SanitizeUsername:68", 2d, "ClientTextUtils.SanitizeUsername: returns " + result + " (line 68)");
