@@ -60,8 +60,8 @@ namespace ValheimDiscordRelay.Client
             }
             float total = hit.GetTotalDamage();
             message.FinishingDamage = float.IsNaN(total) || total < 0f ? 0f : total;
-            HitData.DamageTypes d = hit.m_damage;
-            float[] amounts = { d.m_damage, d.m_blunt, d.m_slash, d.m_pierce, d.m_fire, d.m_frost, d.m_lightning, d.m_poison, d.m_spirit };
+            HitData.DamageTypes damage = hit.m_damage;
+            float[] amounts = { damage.m_damage, damage.m_blunt, damage.m_slash, damage.m_pierce, damage.m_fire, damage.m_frost, damage.m_lightning, damage.m_poison, damage.m_spirit };
             string[] names = { "Damage", "Blunt", "Slash", "Pierce", "Fire", "Frost", "Lightning", "Poison", "Spirit" };
             int best = -1;
             for (int i = 0; i < amounts.Length; i++)
