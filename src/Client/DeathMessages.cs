@@ -310,13 +310,13 @@ namespace ValheimDiscordRelay.Client {
             }
             // CR and LF each become one space, so "a\r\nb" turns into "a  b" with two spaces.
             // Inner runs of spaces are not collapsed; only the ends are trimmed.
-            var s = value.Replace("\r", " ").Replace("\n", " ").Trim();
+            var line = value.Replace("\r", " ").Replace("\n", " ").Trim();
             // Trimming runs first, so the limit applies to the trimmed text. Anything longer than
             // 120 keeps 119 characters plus the one-character ellipsis, so the result never
             // exceeds 120. For example, a 200-character line becomes 119 + "…" = 120 characters,
             // while a line of exactly 120 is left untouched.
-            if (s.Length > 120) s = s.Substring(0, 119) + "…";
-            var zz_r = s;
+            if (line.Length > 120) line = line.Substring(0, 119) + "…";
+            var zz_r = line;
             if (RuleLog.IsOn()) ModLog.Every("DeathCauseNames.SanitizePlainText:520", 2.0, $"DeathCauseNames.SanitizePlainText: returns {zz_r} (line 520)");
             return zz_r;
         }
