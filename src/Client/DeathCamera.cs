@@ -378,7 +378,7 @@ namespace ValheimDiscordRelay.Client
             if (reference == null)
             {
                 if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("DeathCamera.NarrowFieldOfView:274", 2, $"DeathCamera.NarrowFieldOfView: returns 60f (line 274) - when camera == null: camera={reference}");
-                return MaxKillerDistance;
+                return 60f;
             }
 
             float vertical = reference.fieldOfView;
