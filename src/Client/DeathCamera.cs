@@ -213,7 +213,7 @@ namespace ValheimDiscordRelay.Client
                 }
 
                 // The rise's easing is shared by the climb and the yaw swing below.
-                float rise = SmoothStep(Mathf.Clamp01(elapsed / _duration));
+                float riseProgress = SmoothStep(Mathf.Clamp01(elapsed / _duration));
 
                 // Body and killer are re-read every frame, because either can move or vanish
                 // during the shot.
@@ -221,7 +221,7 @@ namespace ValheimDiscordRelay.Client
                 RefreshKillerPosition();
 
                 // Climb straight up from the start position and look at the body.
-                Vector3 target = _startPosition + Vector3.up * (_rise * rise);
+                Vector3 target = _startPosition + Vector3.up * (_rise * riseProgress);
                 Vector3 toBody = bodyPos - target;
                 // 0.01 squared is 0.1 m. Returning here leaves this frame's vanilla transform in
                 // place.
@@ -254,7 +254,7 @@ namespace ValheimDiscordRelay.Client
                         // is 24°, and a killer 50° off gets 12° at rise 0.5. A magnitude delta of
                         // 0 keeps the vector unit length.
                         viewDirection = Vector3.RotateTowards(
-                            viewDirection, killerDirection, cap * Mathf.Deg2Rad * rise, 0f);
+                            viewDirection, killerDirection, cap * Mathf.Deg2Rad * riseProgress, 0f);
                     }
                 }
 
