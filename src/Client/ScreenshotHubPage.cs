@@ -1,8 +1,6 @@
-using System;
 using BepInEx.Configuration;
 using KydlCore.Common;
 using KydlCore.Features.Hub.Contracts;
-using ValheimDiscordRelay.Client;
 using ValheimDiscordRelay.Core;
 
 namespace ValheimDiscordRelay.Client
