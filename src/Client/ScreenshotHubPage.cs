@@ -47,15 +47,15 @@ namespace ValheimDiscordRelay.Client
             bool hideHudAndPlayerOn = ClientConfig.ScreenshotKindActive(ScreenshotMode.HudAndPlayerHidden);
 
             string keyHud = KeyText(ClientConfig.ScreenshotKey.Value);
-            string keyRaw = KeyText(ClientConfig.ScreenshotHudHiddenKey.Value);
-            string keyHybrid = KeyText(ClientConfig.ScreenshotHudPlayerHiddenKey.Value);
+            string keyHideHud = KeyText(ClientConfig.ScreenshotHudHiddenKey.Value);
+            string keyHideHudAndPlayer = KeyText(ClientConfig.ScreenshotHudPlayerHiddenKey.Value);
 
             // State joins the three kind switches and the three key texts, for example
             // "True|False|True|F11|no key|F12". It changes whenever any switch or binding changes.
             KyPage page = new KyPage
             {
                 State = hudOn.ToString() + "|" + hideHudOn.ToString() + "|" + hideHudAndPlayerOn.ToString()
-                      + "|" + keyHud + "|" + keyRaw + "|" + keyHybrid
+                      + "|" + keyHud + "|" + keyHideHud + "|" + keyHideHudAndPlayer
             };
 
             KySection section = page.Section("Take a screenshot now");
@@ -80,12 +80,12 @@ namespace ValheimDiscordRelay.Client
             }
             if (hideHudOn)
             {
-                section.Button("Screenshot without HUD (" + keyRaw + ")",
+                section.Button("Screenshot without HUD (" + keyHideHud + ")",
                     () => Press(service, ScreenshotMode.HudHidden));
             }
             if (hideHudAndPlayerOn)
             {
-                section.Button("Screenshot without HUD and without your character (" + keyHybrid + ")",
+                section.Button("Screenshot without HUD and without your character (" + keyHideHudAndPlayer + ")",
                     () => Press(service, ScreenshotMode.HudAndPlayerHidden));
             }
 
