@@ -48,8 +48,7 @@ internal readonly struct CaptureRate
         get
         {
             // This counts intervals, not frames: 31 captures over 1.0 s give 30 fps.
-            var result = FrameCount > 1 && SpanSeconds > 0.0 ? (FrameCount - 1) / SpanSeconds : 0.0;
-            return result;
+            return FrameCount > 1 && SpanSeconds > 0.0 ? (FrameCount - 1) / SpanSeconds : 0.0;
         }
     }
 
@@ -62,8 +61,7 @@ internal readonly struct CaptureRate
         {
             // Example: an effective 24 fps against a target of 30 gives 0.8. A target that is not
             // positive gives 0.
-            var result = TargetFps > 0 ? EffectiveFps / TargetFps : 0.0;
-            return result;
+            return TargetFps > 0 ? EffectiveFps / TargetFps : 0.0;
         }
     }
 
