@@ -44,7 +44,7 @@ namespace ValheimDiscordRelay.Client
         /// -1 means no boss engagement is open.
         /// </summary>
         private float _bossEngagedUntil = -1f;
-        private readonly CaptureScheduler _bossScheduler = new CaptureScheduler(3);
+        private readonly CaptureScheduler _bossScheduler = new CaptureScheduler(CaptureScheduler.DefaultMaxInFlight);
 
         private const float RemoteReplyGraceSeconds = 1.5f;
         // Discord (and webhook proxies) reject attachments beyond this size outright, and every
@@ -101,7 +101,7 @@ namespace ValheimDiscordRelay.Client
         private int _screenshotEncodeHeight;
         private readonly List<FrameEntry> _frames = new List<FrameEntry>();
         private readonly object _sync = new object();
-        private readonly CaptureScheduler _rollingScheduler = new CaptureScheduler(3);
+        private readonly CaptureScheduler _rollingScheduler = new CaptureScheduler(CaptureScheduler.DefaultMaxInFlight);
         private float _nextCleanupCheckTime;
         private volatile bool _cleanupInProgress;
         private const float CleanupIntervalSeconds = 300f;
