@@ -1121,7 +1121,7 @@ namespace ValheimDiscordRelay.Client
             // The capture rate may differ from the target by a quarter of it (7.5 fps at 30 fps).
             // The footage length may differ from the requested window by 1 s, for example 5 to 7 s
             // for a 3 s pre-roll plus a 3 s post-roll.
-            RelayDiagnostics.Check(label + " capture rate", rate.EffectiveFps, targetFps, targetFps * 0.25, "fps");
+            RelayDiagnostics.Check(label + " capture rate", rate.EffectiveFps, targetFps, targetFps * FrameTiming.CaptureRateTolerance, "fps");
             RelayDiagnostics.Check(label + " footage length", rate.SpanSeconds, windowSeconds, FootageLengthToleranceSeconds, "s");
             return durations;
         }
