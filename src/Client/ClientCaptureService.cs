@@ -50,7 +50,7 @@ namespace ValheimDiscordRelay.Client
         // Discord (and webhook proxies) reject attachments beyond this size outright, and every
         // hosted webhook upload has a hard request-body limit - a WebP over it is useless. The
         // per-clip retry re-encodes smaller until a file fits.
-        private const int ClipMaxUploadBytes = 20 * 1024 * 1024;
+        private const int MaxUploadBytes = 20 * 1024 * 1024;
         private volatile bool _clipRecording;
         private volatile bool _clipProcessing;
         private float _clipStart;
@@ -638,7 +638,7 @@ namespace ValheimDiscordRelay.Client
                     DebugLog("Boss WebP attempt " + attemptNumber + " produced " + size.ToString() + " bytes.");
                     // Files over 20 MiB (20,971,520 bytes) are never sent; the next, smaller
                     // encode is tried instead.
-                    if (size > ClipMaxUploadBytes)
+                    if (size > MaxUploadBytes)
                     {
                         DebugLog("Boss WebP attempt " + attemptNumber + " exceeded 20 MiB and was rejected.");
                         continue;
@@ -952,7 +952,7 @@ namespace ValheimDiscordRelay.Client
                     }
                     long size = new FileInfo(outputPath).Length;
                     ClipLog("WebP attempt " + attemptNumber + " produced " + size.ToString() + " bytes.");
-                    if (size > ClipMaxUploadBytes)
+                    if (size > MaxUploadBytes)
                     {
                         ClipLog("WebP attempt " + attemptNumber + " exceeded 20 MiB and was rejected.");
                         continue;
@@ -1716,7 +1716,7 @@ namespace ValheimDiscordRelay.Client
                     }
                     long size = new FileInfo(outputPath).Length;
                     DebugLog("WebP attempt " + attemptNumber + " produced " + size.ToString() + " bytes.");
-                    if (size > ClipMaxUploadBytes)
+                    if (size > MaxUploadBytes)
                     {
                         DebugLog("WebP attempt " + attemptNumber + " exceeded 20 MiB and was rejected.");
                         continue;
