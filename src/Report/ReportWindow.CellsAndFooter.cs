@@ -8,7 +8,6 @@ namespace ValheimDiscordRelay.Report
 {
     public sealed partial class ReportWindow : MonoBehaviour
     {
-        // SECTION 4: UI HELPERS
         private static Label WrappedNameCell(string text, string baseClass, string state, float minWidth)
         {
             // The IsOn check keeps the interpolated message from being built when logging is off.
@@ -21,7 +20,6 @@ namespace ValheimDiscordRelay.Report
             return label;
         }
 
-        // SECTION 4: UI HELPERS
         private static Label WrappedFixedCell(string text, string baseClass, bool right, float width, string state)
         {
             if (RuleLog.IsOn()) ModLog.Every("ReportWindow.WrappedFixedCell", 2, $"ReportWindow.WrappedFixedCell(text={text}, baseClass={baseClass}, right={right}, width={width}, state={state})");
@@ -72,7 +70,6 @@ namespace ValheimDiscordRelay.Report
             return label;
         }
 
-        // SECTION 4: UI HELPERS
         private static VisualElement MakeBlock(float height)
         {
             if (RuleLog.IsOn()) ModLog.Every("ReportWindow.MakeBlock", 2, $"ReportWindow.MakeBlock(height={height})");
@@ -86,7 +83,6 @@ namespace ValheimDiscordRelay.Report
             return element;
         }
 
-        // SECTION 4: UI HELPERS
         private static Label RowCell(string text, string baseClass, bool right, float width = 0f, bool widthIsPercent = false, string state = null)
         {
             if (RuleLog.IsOn()) ModLog.Every("ReportWindow.RowCell", 2, $"ReportWindow.RowCell(text={text}, baseClass={baseClass}, right={right}, width={width}, widthIsPercent={widthIsPercent}, state={state})");
@@ -137,7 +133,6 @@ namespace ValheimDiscordRelay.Report
             return result;
         }
 
-        // SECTION 5: FRAME SHELL
         private VisualElement CreateFooter()
         {
             VisualElement footer = new VisualElement();
@@ -282,7 +277,6 @@ namespace ValheimDiscordRelay.Report
             return button;
         }
 
-        // SECTION 5: FRAME SHELL
         private VisualElement CreateGrip(int kind)
         {
             if (RuleLog.IsOn()) ModLog.Every("ReportWindow.CreateGrip", 2, $"ReportWindow.CreateGrip(kind={kind})");
