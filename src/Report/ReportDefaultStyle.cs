@@ -1,4 +1,3 @@
-using System;
 using KydlCore.Common;
 using ValheimDiscordRelay.Core;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.UIElements;
 using ValheimDiscordRelay.Core;

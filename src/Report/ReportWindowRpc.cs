@@ -1,6 +1,3 @@
-using HarmonyLib;
-using ValheimDiscordRelay.Core;
-
 namespace ValheimDiscordRelay.Report
 {
     /// <summary>
