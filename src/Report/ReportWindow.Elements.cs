@@ -306,16 +306,16 @@ public sealed partial class ReportWindow : MonoBehaviour
         // Tab indices 0 to 5 must stay within the six slots of _tabButtons, _tabStyledActive and
         // _scrollOffsets.
         var firstRow = MakeTabRow(2f);
-        AddTab(firstRow, 0, "Players", true);
-        AddTab(firstRow, 1, "Bosses", true);
+        AddTab(firstRow, TabPlayers, "Players", true);
+        AddTab(firstRow, TabBosses, "Bosses", true);
         // The last tab in each row gets no right margin, so both rows end flush.
-        AddTab(firstRow, 2, "Mobs killed", false);
+        AddTab(firstRow, TabMobsKilled, "Mobs killed", false);
         tabs.Add(firstRow);
 
         var secondRow = MakeTabRow(4f);
-        AddTab(secondRow, 3, "Killer mobs", true);
-        AddTab(secondRow, 4, "Death causes", true);
-        AddTab(secondRow, 5, "Highest hits", false);
+        AddTab(secondRow, TabKillerMobs, "Killer mobs", true);
+        AddTab(secondRow, TabDeathCauses, "Death causes", true);
+        AddTab(secondRow, TabHighestHits, "Highest hits", false);
         tabs.Add(secondRow);
 
         if (RuleLog.IsOn())
@@ -387,11 +387,11 @@ public sealed partial class ReportWindow : MonoBehaviour
     /// </summary>
     private readonly Dictionary<Dictionary<string, int>, KeyValuePair<string, int>[]> _topCache = new();
 
-    private int _sortColumn = 1;
+    private int _sortColumn = ColKills;
     private bool _sortDesc = true;
 
     // Per-tab list scroll offset.
-    private readonly float[] _scrollOffsets = new float[6];
+    private readonly float[] _scrollOffsets = new float[TabCount];
 
     /// <summary>
     /// -1 matches no tab index, so the first tab built always differs from it.
@@ -443,8 +443,8 @@ public sealed partial class ReportWindow : MonoBehaviour
 
     private readonly Label[] _tileValues = new Label[5];   // value label inside each of the 5 tiles
     private readonly Label[] _tileCaptions = new Label[5]; // caption label inside each of the 5 tiles
-    private readonly Btn[] _tabButtons = new Btn[6];
-    private readonly bool[] _tabStyledActive = new bool[6];
+    private readonly Btn[] _tabButtons = new Btn[TabCount];
+    private readonly bool[] _tabStyledActive = new bool[TabCount];
 
     private DateTime _styleStamp = DateTime.MinValue;
 

@@ -229,7 +229,7 @@ namespace ValheimDiscordRelay.Report
             // Clicking the same column flips the order. A new column starts ascending for the name
             // column (0) and descending for the numeric ones.
             if (column == _sortColumn) _sortDesc = !_sortDesc;
-            else { _sortColumn = column; _sortDesc = column != 0; }
+            else { _sortColumn = column; _sortDesc = column != ColName; }
             RebuildRows();
             UpdateHeaderLabels();
         }
@@ -270,11 +270,11 @@ namespace ValheimDiscordRelay.Report
             {
                 switch (_tab)
                 {
-                    case 1: rows = BuildBossesTab(); empty = "No bosses have been defeated this week."; break;
-                    case 2: rows = BuildMobsKilled(); empty = "No mobs have been killed this week."; break;
-                    case 3: rows = BuildKillerMobs(); empty = "No player has been killed by a mob this week."; break;
-                    case 4: rows = BuildDeathCauses(); empty = "No player has died this week."; break;
-                    case 5: rows = BuildHighestHits(); empty = "No single-hit damage has been recorded this week."; break;
+                    case TabBosses: rows = BuildBossesTab(); empty = "No bosses have been defeated this week."; break;
+                    case TabMobsKilled: rows = BuildMobsKilled(); empty = "No mobs have been killed this week."; break;
+                    case TabKillerMobs: rows = BuildKillerMobs(); empty = "No player has been killed by a mob this week."; break;
+                    case TabDeathCauses: rows = BuildDeathCauses(); empty = "No player has died this week."; break;
+                    case TabHighestHits: rows = BuildHighestHits(); empty = "No single-hit damage has been recorded this week."; break;
                     default: rows = BuildPlayersTab(); empty = "No players have been active this week."; break;
                 }
             }
@@ -296,11 +296,11 @@ namespace ValheimDiscordRelay.Report
 
         private bool BuildPlayersTab()
         {
-            _tableHeader.Add(MakeSortHeader(_hdrName, 0, false, 0f));
-            _tableHeader.Add(MakeSortHeader(_hdrKills, 1, true, ColMobsWidth));
-            _tableHeader.Add(MakeSortHeader(_hdrBosses, 4, true, 124f));
-            _tableHeader.Add(MakeSortHeader(_hdrDeaths, 2, true, ColDeathsWidth));
-            _tableHeader.Add(MakeSortHeader(_hdrDamage, 3, true, ColDamageWidth));
+            _tableHeader.Add(MakeSortHeader(_hdrName, ColName, false, 0f));
+            _tableHeader.Add(MakeSortHeader(_hdrKills, ColKills, true, ColMobsWidth));
+            _tableHeader.Add(MakeSortHeader(_hdrBosses, ColBosses, true, 124f));
+            _tableHeader.Add(MakeSortHeader(_hdrDeaths, ColDeaths, true, ColDeathsWidth));
+            _tableHeader.Add(MakeSortHeader(_hdrDamage, ColDamage, true, ColDamageWidth));
 
             int count = _rows.Count;
             // The header is built even with no rows, so the columns stay visible above the empty
@@ -477,10 +477,10 @@ namespace ValheimDiscordRelay.Report
                 _tileValues[3].text = _tileBosses;
                 _tileValues[4].text = _tileTopValue;
                 _tileCaptions[4].text = _tileTopCaption;
-                _tabButtons[0].Element.text = _tabPlayersLabel;
-                _tabButtons[1].Element.text = _tabBossesLabel;
+                _tabButtons[TabPlayers].Element.text = _tabPlayersLabel;
+                _tabButtons[TabBosses].Element.text = _tabBossesLabel;
 
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < TabCount; i++)
                 {
                     bool active = _tab == i;
                     // The tab class is toggled and the button reskinned only when its active state
@@ -494,11 +494,11 @@ namespace ValheimDiscordRelay.Report
                 }
 
                 _legendLabel.text =
-                    _tab == 0 ? "Green = online    Gold = you"
-                    : _tab == 1 ? "Kills = players this boss killed    Gold = you"
-                    : _tab == 2 ? "Highest hit = biggest single hit on that kind of mob    Gold = you"
-                    : _tab == 3 ? "Most deaths by whom = who died to that mob most (bosses included)    Gold = you"
-                    : _tab == 4 ? "Finishing hit/damage = the hit that killed the player (the biggest one per cause)    Gold = you"
+                    _tab == TabPlayers ? "Green = online    Gold = you"
+                    : _tab == TabBosses ? "Kills = players this boss killed    Gold = you"
+                    : _tab == TabMobsKilled ? "Highest hit = biggest single hit on that kind of mob    Gold = you"
+                    : _tab == TabKillerMobs ? "Most deaths by whom = who died to that mob most (bosses included)    Gold = you"
+                    : _tab == TabDeathCauses ? "Finishing hit/damage = the hit that killed the player (the biggest one per cause)    Gold = you"
                     : string.Empty;
             }
 

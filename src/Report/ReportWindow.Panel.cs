@@ -464,7 +464,7 @@ namespace ValheimDiscordRelay.Report
 
         private bool TabIsRankings()
         {
-            return _tab == 2 || _tab == 3 || _tab == 4;
+            return _tab == TabMobsKilled || _tab == TabKillerMobs || _tab == TabDeathCauses;
         }
 
         private float ContentHeight()
@@ -476,11 +476,11 @@ namespace ValheimDiscordRelay.Report
 
             switch (_tab)
             {
-                case 1: return _bossRows.Count * BossRowHeight;
-                case 2: return MobsKilledContentHeight();
-                case 3: return KillerMobsContentHeight();
-                case 4: return DeathCausesContentHeight();
-                case 5: return _hitRows.Count * 22f;
+                case TabBosses: return _bossRows.Count * BossRowHeight;
+                case TabMobsKilled: return MobsKilledContentHeight();
+                case TabKillerMobs: return KillerMobsContentHeight();
+                case TabDeathCauses: return DeathCausesContentHeight();
+                case TabHighestHits: return _hitRows.Count * 22f;
                 // Player rows are 22 px each. There is one extra row when some players are hidden.
                 default: return _rows.Count * 22f + (_data.HiddenPlayers > 0 ? 22f : 0f);
             }
