@@ -66,7 +66,7 @@ namespace ValheimDiscordRelay.Report
             float now = Time.unscaledTime;
             // A request goes unanswered after 8 seconds. With data on screen, the old numbers stay
             // and a warning is shown. With no data, only the no-answer text is shown.
-            if (_awaiting && now - _lastRequestTime > 8f)
+            if (_awaiting && now - _lastRequestTime > ReplyTimeoutSeconds)
             {
                 _awaiting = false;
                 _message = _data == null
@@ -88,7 +88,7 @@ namespace ValheimDiscordRelay.Report
             // The time is stamped even if sending fails, so the 3-second Refresh cooldown still
             // applies when not connected.
             _lastRequestTime = now;
-            _nextAutoRefresh = now + 30f;
+            _nextAutoRefresh = now + AutoRefreshSeconds;
             _awaiting = true;
             // _awaiting is set before sending and undone on failure, so no timeout is ever started
             // for a request that never left.
@@ -103,7 +103,7 @@ namespace ValheimDiscordRelay.Report
         {
             if (!_open) return;
             // A reply to a request older than the refresh interval must not overwrite a fresher one.
-            if (Time.unscaledTime - _lastRequestTime > 30f) return;
+            if (Time.unscaledTime - _lastRequestTime > AcceptReplyWithinSeconds) return;
 
             // Any reply that gets through ends the wait, including a null or an error status.
             _awaiting = false;
@@ -239,7 +239,7 @@ namespace ValheimDiscordRelay.Report
             if (RuleLog.IsOn()) ModLog.Verbose($"ReportWindow.OnRefreshClicked: _awaiting={_awaiting}, _lastRequestTime={_lastRequestTime}");
             // This uses the same rule as the button's enabled state: nothing pending and at least
             // 3 seconds since the last request.
-            if (!_awaiting && Time.unscaledTime - _lastRequestTime >= 3f) RequestNow();
+            if (!_awaiting && Time.unscaledTime - _lastRequestTime >= RefreshCooldownSeconds) RequestNow();
         }
 
         private void OnCloseClicked()
@@ -529,7 +529,7 @@ namespace ValheimDiscordRelay.Report
             }
 
             // The button is reskinned only when SetEnabled returns true.
-            if (_refreshButton.SetEnabled(!_awaiting && Time.unscaledTime - _lastRequestTime >= 3f))
+            if (_refreshButton.SetEnabled(!_awaiting && Time.unscaledTime - _lastRequestTime >= RefreshCooldownSeconds))
             {
                 SkinElement(_refreshButton.Element);
             }
