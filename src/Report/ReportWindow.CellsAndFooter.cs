@@ -140,8 +140,8 @@ namespace ValheimDiscordRelay.Report
             footer.style.height = FooterHeight;
             footer.style.flexShrink = 0f;
             footer.style.flexDirection = FlexDirection.Column;
-            footer.style.paddingLeft = 16f;
-            footer.style.paddingRight = 16f;
+            footer.style.paddingLeft = Pad;
+            footer.style.paddingRight = Pad;
 
             VisualElement footerLine = CreateDivider("vdr-footer-line");
             footerLine.style.marginLeft = 0f;
@@ -270,7 +270,7 @@ namespace ValheimDiscordRelay.Report
             // The modern style shows button captions in upper case; the fixed 112 x 30 size and
             // zero shrink keep both buttons the same size however narrow the footer gets.
             button.Element.text = _modern ? text.ToUpperInvariant() : text;
-            button.Element.style.width = 112f;
+            button.Element.style.width = ButtonWidth;
             button.Element.style.height = 30f;
             button.Element.style.flexShrink = 0f;
             if (RuleLog.IsOn()) ModLog.Every("ReportWindow.MakeFooterButton:152", 2, $"ReportWindow.MakeFooterButton: returns {button} (line 152)");
@@ -286,20 +286,20 @@ namespace ValheimDiscordRelay.Report
             // Kind 0 is the bottom-right corner. Kind 2 is the bottom edge, ending 14 px from the
             // right so it does not overlap the corner. Any other kind is the right edge, running
             // from below the title bar to 14 px above the bottom.
-            if (kind == 0)
+            if (kind == GripCorner)
             {
                 grip.style.right = 0f;
                 grip.style.bottom = 0f;
-                grip.style.width = 14f;
-                grip.style.height = 14f;
+                grip.style.width = ResizeGrip;
+                grip.style.height = ResizeGrip;
                 grip.Add(MakeMark(5f, ResizeEdge, 6f, 1f));
                 grip.Add(MakeMark(9f, 6f, 1f, 6f));
                 grip.Add(MakeMark(4f, TableGap, 7f, 1f));
             }
-            else if (kind == 2)
+            else if (kind == GripBottomEdge)
             {
                 grip.style.left = 0f;
-                grip.style.right = 14f;
+                grip.style.right = ResizeGrip;
                 grip.style.bottom = 0f;
                 grip.style.height = ResizeEdge;
             }
@@ -307,7 +307,7 @@ namespace ValheimDiscordRelay.Report
             {
                 grip.style.top = TitleBarHeight;
                 grip.style.right = 0f;
-                grip.style.bottom = 14f;
+                grip.style.bottom = ResizeGrip;
                 grip.style.width = ResizeEdge;
             }
             grip.RegisterCallback<PointerDownEvent>(OnGripPointerDown);

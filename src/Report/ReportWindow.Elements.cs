@@ -20,8 +20,8 @@ public sealed partial class ReportWindow : MonoBehaviour
         titleBar.style.flexShrink = 0;
         titleBar.style.flexDirection = FlexDirection.Row;
         titleBar.style.alignItems = Align.Center;
-        titleBar.style.paddingLeft = 16;
-        titleBar.style.paddingRight = 16;
+        titleBar.style.paddingLeft = Pad;
+        titleBar.style.paddingRight = Pad;
         titleBar.style.paddingTop = 3;
 
         if (_modern)
@@ -69,8 +69,8 @@ public sealed partial class ReportWindow : MonoBehaviour
         ResetBox(divider);
         divider.style.height = 1;
         divider.style.flexShrink = 0;
-        divider.style.marginLeft = 16;
-        divider.style.marginRight = 16;
+        divider.style.marginLeft = Pad;
+        divider.style.marginRight = Pad;
         // Purely decorative, so pointer events pass through to what lies underneath.
         divider.pickingMode = PickingMode.Ignore;
         if (RuleLog.IsOn())
@@ -175,37 +175,37 @@ public sealed partial class ReportWindow : MonoBehaviour
         // Zero min height lets the body shrink below its content, so the list area, not the
         // window, absorbs a short window.
         body.style.minHeight = 0;
-        body.style.paddingLeft = 16;
-        body.style.paddingRight = 16;
+        body.style.paddingLeft = Pad;
+        body.style.paddingRight = Pad;
         body.style.flexDirection = FlexDirection.Column;
         // Starts hidden.
         body.style.display = DisplayStyle.None;
 
         _subtitleLabel = MakeLabel(string.Empty, "vdr-subtitle");
-        _subtitleLabel.style.marginTop = 5;
-        _subtitleLabel.style.height = 18;
+        _subtitleLabel.style.marginTop = SubtitleGap;
+        _subtitleLabel.style.height = SubtitleHeight;
         body.Add(_subtitleLabel);
 
         _nextReportLabel = MakeLabel(string.Empty, "vdr-subtitle");
-        _nextReportLabel.style.height = 18;
+        _nextReportLabel.style.height = SubtitleHeight;
         body.Add(_nextReportLabel);
 
         body.Add(CreateTiles());
         body.Add(CreateTabs());
 
         _legendLabel = MakeLabel(string.Empty, "vdr-legend");
-        _legendLabel.style.marginTop = 2;
-        _legendLabel.style.height = 18;
+        _legendLabel.style.marginTop = LegendGap;
+        _legendLabel.style.height = LegendHeight;
         body.Add(_legendLabel);
 
         _tableHeader = new VisualElement();
         _tableHeader.AddToClassList("vdr-table-header");
         ResetBox(_tableHeader);
-        _tableHeader.style.marginTop = 4;
+        _tableHeader.style.marginTop = HeaderGap;
         _tableHeader.style.height = HeaderHeight;
         _tableHeader.style.flexShrink = 0;
         _tableHeader.style.flexDirection = FlexDirection.Row;
-        _tableHeader.style.paddingRight = 14;
+        _tableHeader.style.paddingRight = ScrollbarWidth;
         body.Add(_tableHeader);
 
         _listHost = new VisualElement();
@@ -241,7 +241,7 @@ public sealed partial class ReportWindow : MonoBehaviour
     {
         var tiles = new VisualElement();
         ResetBox(tiles);
-        tiles.style.marginTop = 8;
+        tiles.style.marginTop = TilesGap;
         tiles.style.height = TileHeight;
         tiles.style.flexShrink = 0;
         tiles.style.flexDirection = FlexDirection.Row;
@@ -260,7 +260,7 @@ public sealed partial class ReportWindow : MonoBehaviour
             {
                 tile.style.width = TileSmall;
                 tile.style.flexShrink = 0;
-                tile.style.marginRight = 6;
+                tile.style.marginRight = TileGap;
             }
             else
             {
@@ -305,14 +305,14 @@ public sealed partial class ReportWindow : MonoBehaviour
 
         // Tab indices 0 to 5 must stay within the six slots of _tabButtons, _tabStyledActive and
         // _scrollOffsets.
-        var firstRow = MakeTabRow(2f);
+        var firstRow = MakeTabRow(TabsGap);
         AddTab(firstRow, TabPlayers, "Players", true);
         AddTab(firstRow, TabBosses, "Bosses", true);
         // The last tab in each row gets no right margin, so both rows end flush.
         AddTab(firstRow, TabMobsKilled, "Mobs killed", false);
         tabs.Add(firstRow);
 
-        var secondRow = MakeTabRow(4f);
+        var secondRow = MakeTabRow(TabRowGap);
         AddTab(secondRow, TabKillerMobs, "Killer mobs", true);
         AddTab(secondRow, TabDeathCauses, "Death causes", true);
         AddTab(secondRow, TabHighestHits, "Highest hits", false);
@@ -428,13 +428,13 @@ public sealed partial class ReportWindow : MonoBehaviour
     /// <summary>
     /// The starting size matches _prefWidth and _prefHeight.
     /// </summary>
-    private Rect _rect = new(100, 100, 722, 538);
+    private Rect _rect = new(100, 100, DefaultWidth, DefaultHeight);
     /// <summary>
     /// A negative value marks that no scale has been applied yet.
     /// </summary>
     private float _appliedScale = -1f;
-    private float _prefWidth = 722f;
-    private float _prefHeight = 538f;
+    private float _prefWidth = DefaultWidth;
+    private float _prefHeight = DefaultHeight;
 
     /// <summary>
     /// Invariant culture keeps number formatting the same on every client locale.

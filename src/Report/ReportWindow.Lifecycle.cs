@@ -298,7 +298,7 @@ namespace ValheimDiscordRelay.Report
         {
             _tableHeader.Add(MakeSortHeader(_hdrName, ColName, false, 0f));
             _tableHeader.Add(MakeSortHeader(_hdrKills, ColKills, true, ColMobsWidth));
-            _tableHeader.Add(MakeSortHeader(_hdrBosses, ColBosses, true, 124f));
+            _tableHeader.Add(MakeSortHeader(_hdrBosses, ColBosses, true, ColBossesWidth));
             _tableHeader.Add(MakeSortHeader(_hdrDeaths, ColDeaths, true, ColDeathsWidth));
             _tableHeader.Add(MakeSortHeader(_hdrDamage, ColDamage, true, ColDamageWidth));
 
@@ -333,7 +333,7 @@ namespace ValheimDiscordRelay.Report
 
             row.Add(RowCell(player.MobKills.ToString("N0", Inv), "vdr-cell", true, ColMobsWidth));
             // The boss count comes from BossesKilledBy, not from the player record itself.
-            row.Add(RowCell(BossesKilledBy(player.Name).ToString("N0", Inv), "vdr-cell", true, 124f));
+            row.Add(RowCell(BossesKilledBy(player.Name).ToString("N0", Inv), "vdr-cell", true, ColBossesWidth));
             row.Add(RowCell(player.Deaths.ToString("N0", Inv), "vdr-cell", true, ColDeathsWidth, false,
                 player.Deaths > 0 ? "vdr-death" : null));
             row.Add(RowCell(Math.Round(player.Damage).ToString("N0", Inv), "vdr-cell", true, ColDamageWidth));
@@ -346,7 +346,7 @@ namespace ValheimDiscordRelay.Report
             _tableHeader.Add(RowCell("Killing blow", "vdr-head-cell", false, ColKillerWidth));
             _tableHeader.Add(RowCell("Highest hit received", "vdr-head-cell", false, ColBossHitWidth));
             _tableHeader.Add(RowCell("Kills", "vdr-head-cell", true, ColBossKillsWidth));
-            _tableHeader.Add(RowCell("When", "vdr-head-cell", false, 124f));
+            _tableHeader.Add(RowCell("When", "vdr-head-cell", false, ColWhenWidth));
 
             int count = _bossRows.Count;
             if (count == 0) return false;
@@ -373,7 +373,7 @@ namespace ValheimDiscordRelay.Report
                 // Invariant culture keeps the day and month names in English whatever the client's
                 // locale.
                 row.Add(WrappedFixedCell(kill.TimeUtc.ToLocalTime().ToString("ddd d MMM HH:mm", Inv),
-                    "vdr-cell", false, 124f, null));
+                    "vdr-cell", false, ColWhenWidth, null));
                 _scroll.Content.Add(row);
             }
             return true;

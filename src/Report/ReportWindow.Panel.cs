@@ -480,9 +480,9 @@ namespace ValheimDiscordRelay.Report
                 case TabMobsKilled: return MobsKilledContentHeight();
                 case TabKillerMobs: return KillerMobsContentHeight();
                 case TabDeathCauses: return DeathCausesContentHeight();
-                case TabHighestHits: return _hitRows.Count * 22f;
+                case TabHighestHits: return _hitRows.Count * RowHeight;
                 // Player rows are 22 px each. There is one extra row when some players are hidden.
-                default: return _rows.Count * 22f + (_data.HiddenPlayers > 0 ? 22f : 0f);
+                default: return _rows.Count * RowHeight + (_data.HiddenPlayers > 0 ? RowHeight : 0f);
             }
         }
 
@@ -539,7 +539,7 @@ namespace ValheimDiscordRelay.Report
             _rect.x = Mathf.Clamp(_rect.x, 80f - _rect.width, screenW - 80f);
             // The top never goes above the screen and never closer than 44 px to its bottom, so
             // the title bar can always be grabbed.
-            _rect.y = Mathf.Clamp(_rect.y, 0f, Mathf.Max(0f, screenH - 44f));
+            _rect.y = Mathf.Clamp(_rect.y, 0f, Mathf.Max(0f, screenH - TitleBarHeight));
         }
 
         /// <summary>

@@ -159,7 +159,7 @@ namespace ValheimDiscordRelay.Report
             var heading = MakeHeading(title);
             heading.style.whiteSpace   = WhiteSpace.Normal;   // heading wraps on narrow windows
             heading.style.textOverflow = TextOverflow.Clip;   // ...and never draws over the border
-            heading.style.minHeight    = 22f;
+            heading.style.minHeight    = TableHeadingHeight;
             content.Add(heading);
 
             float nameMinWidth = MobsNameMinWidthFloor;
@@ -230,7 +230,7 @@ namespace ValheimDiscordRelay.Report
                 ModLog.Every("ReportWindow.MobsTableHeight", 2.0, "ReportWindow.MobsTableHeight(rows=" + rows + ")");
             // This is heading 22 + header 24 + 22 per row (at least one) + TableGap. With 5 rows
             // it is 156 + TableGap. With 0 rows it is 68 + TableGap.
-            float _Result = 22f + 24f + Mathf.Max(1, rows) * 22f + TableGap;
+            float _Result = TableHeadingHeight + HeaderHeight + Mathf.Max(1, rows) * RowHeight + TableGap;
             if (RuleLog.IsOn())
                 ModLog.Every("ReportWindow.MobsTableHeight:116", 2.0, "ReportWindow.MobsTableHeight: returns " + _Result + " (line 116)");
             return _Result;
@@ -242,7 +242,7 @@ namespace ValheimDiscordRelay.Report
                 ModLog.Every("ReportWindow.EstimateTextWidth", 2.0, "ReportWindow.EstimateTextWidth(text=" + text + ")");
             // A rough width of EstimatedCharWidth per character plus 16 for padding. A null string
             // gives 16.
-            float _Result = ((text == null ? 0 : text.Length) * EstimatedCharWidth) + 16f;
+            float _Result = ((text == null ? 0 : text.Length) * EstimatedCharWidth) + EstimatedCellPadding;
             if (RuleLog.IsOn())
                 ModLog.Every("ReportWindow.EstimateTextWidth:122", 2.0, "ReportWindow.EstimateTextWidth: returns " + _Result + " (line 122)");
             return _Result;
@@ -279,7 +279,7 @@ namespace ValheimDiscordRelay.Report
             var heading = MakeHeading(title);
             heading.style.whiteSpace   = WhiteSpace.Normal;
             heading.style.textOverflow = TextOverflow.Clip;
-            heading.style.minHeight    = 22f;
+            heading.style.minHeight    = TableHeadingHeight;
             content.Add(heading);
 
             float nameMinWidth = MobsNameMinWidthFloor;
@@ -292,7 +292,7 @@ namespace ValheimDiscordRelay.Report
             headerRow.Add(WrappedNameCell("Name of mob", "vdr-head-cell", null, nameMinWidth));
             headerRow.Add(WrappedFixedCell("Amount", "vdr-head-cell", true, MobsAmountWidth, null));
             if (serverTable)
-                headerRow.Add(WrappedFixedCell("Most deaths by whom", "vdr-head-cell", false, 150f, null));
+                headerRow.Add(WrappedFixedCell("Most deaths by whom", "vdr-head-cell", false, MobsMostDeathsWidth, null));
             content.Add(headerRow);
             
             if (top.Length == 0)
@@ -316,7 +316,7 @@ namespace ValheimDiscordRelay.Report
                     bool known  = hasDetails
                                   && _data.MobMostDeaths.TryGetValue(top[i].Key, out most)
                                   && !string.IsNullOrEmpty(most);
-                    row.Add(WrappedFixedCell(known ? most : "-", "vdr-cell", false, 150f,
+                    row.Add(WrappedFixedCell(known ? most : "-", "vdr-cell", false, MobsMostDeathsWidth,
                                             known && IsYou(most) ? "vdr-you" : null));
                 }
                 content.Add(row);
@@ -366,7 +366,7 @@ namespace ValheimDiscordRelay.Report
             var heading = MakeHeading(title);
             heading.style.whiteSpace   = WhiteSpace.Normal;
             heading.style.textOverflow = TextOverflow.Clip;
-            heading.style.minHeight    = 22f;
+            heading.style.minHeight    = TableHeadingHeight;
             content.Add(heading);
 
             float nameMinWidth = MobsNameMinWidthFloor;
@@ -379,10 +379,10 @@ namespace ValheimDiscordRelay.Report
             headerRow.Add(WrappedNameCell("Cause name", "vdr-head-cell", null, nameMinWidth));
             // In this table, the finishing hit column comes before Amount. The row cells below
             // follow the same order.
-            headerRow.Add(WrappedFixedCell("Finishing hit/damage", "vdr-head-cell", true, 112f, null));
+            headerRow.Add(WrappedFixedCell("Finishing hit/damage", "vdr-head-cell", true, DeathHitWidth, null));
             headerRow.Add(WrappedFixedCell("Amount", "vdr-head-cell", true, MobsAmountWidth, null));
             if (serverTable)
-                headerRow.Add(WrappedFixedCell("Highest amount by who", "vdr-head-cell", false, 150f, null));
+                headerRow.Add(WrappedFixedCell("Highest amount by who", "vdr-head-cell", false, DeathByWhoWidth, null));
             content.Add(headerRow);
 
             if (top.Length == 0)
@@ -407,7 +407,7 @@ namespace ValheimDiscordRelay.Report
                       + (string.IsNullOrEmpty(hit.Type) ? string.Empty : " " + hit.Type)
                     : "-";
                 row.Add(WrappedNameCell(top[i].Key, "vdr-cell", null, nameMinWidth));
-                row.Add(WrappedFixedCell(hitText, "vdr-cell", true, 112f, null));
+                row.Add(WrappedFixedCell(hitText, "vdr-cell", true, DeathHitWidth, null));
                 row.Add(WrappedFixedCell(top[i].Value.ToString("N0", Inv), "vdr-cell", true, MobsAmountWidth, null));
                 if (serverTable)
                 {
@@ -415,7 +415,7 @@ namespace ValheimDiscordRelay.Report
                     bool known  = hasDetails
                                   && _data.DeathCauseMostBy.TryGetValue(top[i].Key, out most)
                                   && !string.IsNullOrEmpty(most);
-                    row.Add(WrappedFixedCell(known ? most : "-", "vdr-cell", false, 150f,
+                    row.Add(WrappedFixedCell(known ? most : "-", "vdr-cell", false, DeathByWhoWidth,
                                             known && IsYou(most) ? "vdr-you" : null));
                 }
                 content.Add(row);
@@ -537,7 +537,7 @@ namespace ValheimDiscordRelay.Report
             var root = new VisualElement { name = "vdr-report-window" };
             root.AddToClassList("vdr-window");
             ResetBox(root);
-            SetBorderWidth(root, 1f);
+            SetBorderWidth(root, Frame);
 
             IStyle s = root.style;
             s.position      = Position.Absolute;
@@ -575,9 +575,9 @@ namespace ValheimDiscordRelay.Report
 
             // The grips are added last, so they draw above the body and footer and receive the
             // pointer first where they overlap.
-            root.Add(CreateGrip(1));
-            root.Add(CreateGrip(2));
-            root.Add(CreateGrip(0));
+            root.Add(CreateGrip(GripRightEdge));
+            root.Add(CreateGrip(GripBottomEdge));
+            root.Add(CreateGrip(GripCorner));
             VisualElement _Result = root;
             if (RuleLog.IsOn())
                 ModLog.Every("ReportWindow.CreateWindowTree:61", 2.0, "ReportWindow.CreateWindowTree: returns " + _Result + " (line 61)");

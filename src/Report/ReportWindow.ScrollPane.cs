@@ -50,7 +50,7 @@ namespace ValheimDiscordRelay.Report
                 _track = new VisualElement();
                 _track.AddToClassList("vdr-scroll-track");
                 ResetBox(_track);
-                _track.style.width = 14f;
+                _track.style.width = ScrollbarWidth;
                 _track.style.flexShrink = 0f;
 
                 _thumb = new VisualElement();
@@ -60,7 +60,7 @@ namespace ValheimDiscordRelay.Report
                 _thumb.style.left = 2f;
                 _thumb.style.right = 2f;
                 _thumb.style.top = 0f;
-                _thumb.style.height = 24f;
+                _thumb.style.height = MinThumb;
                 // Stays hidden until Refresh finds that the content overflows.
                 _thumb.style.display = DisplayStyle.None;
                 _track.Add(_thumb);
@@ -115,7 +115,7 @@ namespace ValheimDiscordRelay.Report
                     return;
                 }
 
-                Offset = _offset + delta * (66f);
+                Offset = _offset + delta * WheelStep;
                 // Stops outer scrollable elements from scrolling too.
                 evt.StopPropagation();
             }
@@ -272,7 +272,7 @@ namespace ValheimDiscordRelay.Report
                 // The thumb's share of the track matches the visible share of the content, limited
                 // to 24px up to the full track. Track 200, viewport 200 and content 1000 give 40.
                 float thumb = Mathf.Clamp(track_height * viewport_height / content_height,
-                  24f, track_height);
+                  MinThumb, track_height);
                 _thumb.style.display = DisplayStyle.Flex;
                 _thumb.style.height = thumb;
                 // For example, offset 400 of max 800 places the top at (200-40)*0.5 = 80.
