@@ -292,9 +292,9 @@ namespace ValheimDiscordRelay.Report
                 grip.style.bottom = 0f;
                 grip.style.width = ResizeGrip;
                 grip.style.height = ResizeGrip;
-                grip.Add(MakeMark(5f, ResizeEdge, 6f, 1f));
+                grip.Add(MakeMark(5f, 10f, 6f, 1f));
                 grip.Add(MakeMark(9f, 6f, 1f, 6f));
-                grip.Add(MakeMark(4f, TableGap, 7f, 1f));
+                grip.Add(MakeMark(4f, 12f, 7f, 1f));
             }
             else if (kind == GripBottomEdge)
             {

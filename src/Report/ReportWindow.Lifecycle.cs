@@ -399,8 +399,8 @@ namespace ValheimDiscordRelay.Report
         private bool BuildHighestHits()
         {
             // The header cells and the rows pass the same width values, so the columns line up.
-            _tableHeader.Add(RowCell("Player", "vdr-head-cell", false, TabHeight, true));
-            _tableHeader.Add(RowCell("Damage", "vdr-head-cell", true, TableGap, true));
+            _tableHeader.Add(RowCell("Player", "vdr-head-cell", false, 26f, true));
+            _tableHeader.Add(RowCell("Damage", "vdr-head-cell", true, 12f, true));
             _tableHeader.Add(RowCell("Weapon", "vdr-head-cell", false, 30f, true));
             _tableHeader.Add(RowCell("Enemy", "vdr-head-cell", false, 0f, false));
 
@@ -414,8 +414,8 @@ namespace ValheimDiscordRelay.Report
                 var row = MakeFlexRow(you ? "vdr-row-you" : (i & 1) == 0 ? "vdr-row-alt" : null);
                 string weapon = string.IsNullOrEmpty(player.HighestHitWeapon) ? "Unknown weapon" : player.HighestHitWeapon;
                 string enemy = string.IsNullOrEmpty(player.HighestHitEnemy) ? "Unknown enemy" : player.HighestHitEnemy;
-                row.Add(WrappedPercentCell(player.Name, "vdr-cell", false, TabHeight, you ? "vdr-you" : null));
-                row.Add(WrappedPercentCell(Math.Round(player.HighestHitDamage).ToString("N0", Inv), "vdr-cell", true, TableGap, null));
+                row.Add(WrappedPercentCell(player.Name, "vdr-cell", false, 26f, you ? "vdr-you" : null));
+                row.Add(WrappedPercentCell(Math.Round(player.HighestHitDamage).ToString("N0", Inv), "vdr-cell", true, 12f, null));
                 row.Add(WrappedPercentCell(weapon, "vdr-cell", false, 30f, null));
                 row.Add(WrappedCell(enemy, "vdr-cell", null));
                 _scroll.Content.Add(row);

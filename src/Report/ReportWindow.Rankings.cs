@@ -61,18 +61,18 @@ namespace ValheimDiscordRelay.Report
             // units.
             float   height  = Screen.width / uiScale;
             float   maxH    = Screen.height / uiScale;
-            // The width floor is MinWidth, but on a screen narrower than MinWidth + HeaderHeight
-            // it drops to the screen width minus HeaderHeight, and never below 1.
-            float   minW    = Mathf.Min(MinWidth, Mathf.Max(1f, height - HeaderHeight));
+            // The width floor is MinWidth, but on a screen narrower than MinWidth + 24
+            // it drops to the screen width minus 24, and never below 1.
+            float   minW    = Mathf.Min(MinWidth, Mathf.Max(1f, height - 24f));
             float   minH    = RequiredHeight();
             // This is the room between the window's left edge and the right screen edge, minus
-            // TableGap. It is raised to minW so the Clamp range is never inverted. At 1280 units
-            // with x = 900, the room is 380 minus TableGap. If minW is larger, minW wins and the
+            // 12. It is raised to minW so the Clamp range is never inverted. At 1280 units
+            // with x = 900, the room is 380 minus 12. If minW is larger, minW wins and the
             // window can extend past the edge.
-            float   maxW    = Mathf.Max(minW, height - _resizeStartRect.x - TableGap);
+            float   maxW    = Mathf.Max(minW, height - _resizeStartRect.x - 12f);
             // Same rule vertically. RequiredHeight is the floor even when the window would then
             // extend below the screen.
-            float   maxHVal = Mathf.Max(minH, maxH - _resizeStartRect.y - TableGap);
+            float   maxHVal = Mathf.Max(minH, maxH - _resizeStartRect.y - 12f);
 
             // Sizes come from the snapshot taken at pointer-down plus the total pointer delta, not
             // from the previous move. This way clamping on one move does not build up error over
