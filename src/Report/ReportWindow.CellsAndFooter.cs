@@ -265,7 +265,7 @@ namespace ValheimDiscordRelay.Report
         {
             if (RuleLog.IsOn()) ModLog.Every("ReportWindow.MakeFooterButton", 2, $"ReportWindow.MakeFooterButton(text={text}, onClick={onClick})");
             // Every click goes through Guard rather than calling the handler directly.
-            Btn button = new Btn((Action)(() => { Guard(onClick); }), "vdr-btn", "vdr-btn-footer");
+            Btn button = new Btn(() => { Guard(onClick); }, "vdr-btn", "vdr-btn-footer");
             foreach (string cls in extraClasses) button.Element.AddToClassList(cls);
             // The modern style shows button captions in upper case; the fixed 112 x 30 size and
             // zero shrink keep both buttons the same size however narrow the footer gets.

@@ -80,7 +80,7 @@ namespace ValheimDiscordRelay.Report
         private static ReportWindowStyle CurrentStyle()
         {
             return ReportConfig.WindowStyle != null
-                ? (ReportWindowStyle)ReportConfig.WindowStyle.Value
+                ? ReportConfig.WindowStyle.Value
                 : ReportWindowStyle.Classic;
         }
 
