@@ -56,29 +56,29 @@ namespace ValheimDiscordRelay.Report
             float   deltaY  = pos.y - _resizeStartPointer.y;
             // The 0.01 floor keeps the divisions below finite when GetScale returns zero or less.
             float   uiScale = Mathf.Max(0.01f, GetScale());
-            // Converts the screen size from pixels to UI units: `height` holds the screen width
-            // and `maxH` the screen height. For example, 1920 px at a scale of 1.5 gives 1280
+            // Converts the screen size from pixels to UI units: `screenW` holds the screen width
+            // and `screenH` the screen height. For example, 1920 px at a scale of 1.5 gives 1280
             // units.
-            float   height  = Screen.width / uiScale;
-            float   maxH    = Screen.height / uiScale;
+            float   screenW = Screen.width / uiScale;
+            float   screenH = Screen.height / uiScale;
             // The width floor is MinWidth, but on a screen narrower than MinWidth + 24
             // it drops to the screen width minus 24, and never below 1.
-            float   minW    = Mathf.Min(MinWidth, Mathf.Max(1f, height - 24f));
+            float   minW    = Mathf.Min(MinWidth, Mathf.Max(1f, screenW - 24f));
             float   minH    = RequiredHeight();
             // This is the room between the window's left edge and the right screen edge, minus
             // 12. It is raised to minW so the Clamp range is never inverted. At 1280 units
             // with x = 900, the room is 380 minus 12. If minW is larger, minW wins and the
             // window can extend past the edge.
-            float   maxW    = Mathf.Max(minW, height - _resizeStartRect.x - 12f);
+            float   maxW    = Mathf.Max(minW, screenW - _resizeStartRect.x - 12f);
             // Same rule vertically. RequiredHeight is the floor even when the window would then
             // extend below the screen.
-            float   maxHVal = Mathf.Max(minH, maxH - _resizeStartRect.y - 12f);
+            float   maxH    = Mathf.Max(minH, screenH - _resizeStartRect.y - 12f);
 
             // Sizes come from the snapshot taken at pointer-down plus the total pointer delta, not
             // from the previous move. This way clamping on one move does not build up error over
             // the drag.
             _rect.width  = Mathf.Clamp(_resizeStartRect.width  + deltaX, minW, maxW);
-            _rect.height = Mathf.Clamp(_resizeStartRect.height + deltaY, minH, maxHVal);
+            _rect.height = Mathf.Clamp(_resizeStartRect.height + deltaY, minH, maxH);
             evt.StopPropagation();
         }
 
@@ -201,9 +201,9 @@ namespace ValheimDiscordRelay.Report
                 if (serverTable)
                 {
                     // Relies on `known`: `hit` is non-null only when `known` is true.
-                    bool known2 = known && !string.IsNullOrEmpty(hit.By);
-                    row.Add(WrappedFixedCell(known2 ? hit.By : "-", "vdr-cell", false, MobsByWhoWidth,
-                                            known2 && IsYou(hit.By) ? "vdr-you" : null));
+                    bool byKnown = known && !string.IsNullOrEmpty(hit.By);
+                    row.Add(WrappedFixedCell(byKnown ? hit.By : "-", "vdr-cell", false, MobsByWhoWidth,
+                                            byKnown && IsYou(hit.By) ? "vdr-you" : null));
                 }
                 content.Add(row);
             }
@@ -508,19 +508,19 @@ namespace ValheimDiscordRelay.Report
             if (right)
                 btn.Element.AddToClassList("vdr-right");
 
-            IStyle s = btn.Element.style;
+            IStyle style = btn.Element.style;
             // A positive width gives a fixed column that never shrinks. Zero or less makes the
             // header share the leftover space, and a min width of 0 lets it shrink below its text.
             if (width > 0f)
             {
-                s.width      = width;
-                s.flexShrink = 0f;
+                style.width      = width;
+                style.flexShrink = 0f;
             }
             else
             {
-                s.flexGrow   = 1f;
-                s.flexShrink = 1f;
-                s.minWidth   = 0f;
+                style.flexGrow   = 1f;
+                style.flexShrink = 1f;
+                style.minWidth   = 0f;
             }
             {
                 var _Result = btn.Element;
@@ -539,16 +539,16 @@ namespace ValheimDiscordRelay.Report
             ResetBox(root);
             SetBorderWidth(root, Frame);
 
-            IStyle s = root.style;
-            s.position      = Position.Absolute;
-            s.flexDirection = FlexDirection.Column;
-            s.overflow      = Overflow.Hidden;
+            IStyle style = root.style;
+            style.position      = Position.Absolute;
+            style.flexDirection = FlexDirection.Column;
+            style.overflow      = Overflow.Hidden;
             // The window starts hidden and is positioned absolutely. Overflow is hidden so
             // children are clipped to the border.
-            s.display       = DisplayStyle.None;
+            style.display       = DisplayStyle.None;
 
             if (_font != null)
-                s.unityFontDefinition = new StyleFontDefinition(FontDefinition.FromFont(_font));
+                style.unityFontDefinition = new StyleFontDefinition(FontDefinition.FromFont(_font));
 
             root.Add(CreateTitleBar());
 
