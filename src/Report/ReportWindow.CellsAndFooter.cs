@@ -315,7 +315,7 @@ namespace ValheimDiscordRelay.Report
             grip.RegisterCallback<PointerUpEvent>(OnGripPointerUp);
             // Losing pointer capture without a pointer-up still ends the resize, so a drag cannot
             // be left half finished.
-            grip.RegisterCallback<PointerCaptureOutEvent>(event_ => { FinishResize(); });
+            grip.RegisterCallback<PointerCaptureOutEvent>(_ => { FinishResize(); });
             if (RuleLog.IsOn()) ModLog.Every("ReportWindow.CreateGrip:193", 2, $"ReportWindow.CreateGrip: returns {grip} (line 193)");
             return grip;
         }
@@ -346,21 +346,21 @@ namespace ValheimDiscordRelay.Report
                 if (RuleLog.IsOn()) ModLog.Every("ReportWindow.HotkeyPressed:23", 2, $"ReportWindow.HotkeyPressed: returns false (line 23) - when entry == null: entry={entry}");
                 return false;
             }
-            var cur = entry.Value;
-            KeyCode main = cur.MainKey;
+            var shortcut = entry.Value;
+            KeyCode mainKey = shortcut.MainKey;
             // A binding whose main key is None counts as unbound and never fires, whatever
             // modifiers are set.
-            if (main == KeyCode.None)
+            if (mainKey == KeyCode.None)
             {
-                if (RuleLog.IsOn()) ModLog.Every("ReportWindow.HotkeyPressed:28", 2, $"ReportWindow.HotkeyPressed: returns false (line 28) - when mainKey == KeyCode.None: mainKey={main}, KeyCode.None={KeyCode.None}");
+                if (RuleLog.IsOn()) ModLog.Every("ReportWindow.HotkeyPressed:28", 2, $"ReportWindow.HotkeyPressed: returns false (line 28) - when mainKey == KeyCode.None: mainKey={mainKey}, KeyCode.None={KeyCode.None}");
                 return false;
             }
             // The hotkey fires only on the frame where every key of the combination is held and at
             // least one of them went down this frame. The modifiers can be pressed in any order,
             // and holding the combination does not fire it again on later frames.
-            bool allHeld = Input.GetKey(main);
-            bool anyWentDown = Input.GetKeyDown(main);
-            foreach (KeyCode modifier in cur.Modifiers)
+            bool allHeld = Input.GetKey(mainKey);
+            bool anyWentDown = Input.GetKeyDown(mainKey);
+            foreach (KeyCode modifier in shortcut.Modifiers)
             {
                 if (!Input.GetKey(modifier)) allHeld = false;
                 if (Input.GetKeyDown(modifier)) anyWentDown = true;

@@ -86,20 +86,20 @@ public sealed partial class ReportWindow : MonoBehaviour
         {
             ModLog.Every("ReportWindow.AddDiamond", 2d, string.Format("ReportWindow.AddDiamond(line={0})", line));
         }
-        var dia = new VisualElement();
-        dia.AddToClassList("vdr-diamond");
-        ResetBox(dia);
-        dia.style.position = Position.Absolute;
-        dia.style.left = Percent(50f);
-        dia.style.marginLeft = -3f;
+        var diamond = new VisualElement();
+        diamond.AddToClassList("vdr-diamond");
+        ResetBox(diamond);
+        diamond.style.position = Position.Absolute;
+        diamond.style.left = Percent(50f);
+        diamond.style.marginLeft = -3f;
         // A 6x6 square centred on the 1px line: centre = -2.5 + 3 = 0.5, which is the line's own
         // midline. marginLeft -3 likewise centres it on the 50% mark.
-        dia.style.top = -2.5f;
-        dia.style.width = 6f;
-        dia.style.height = 6f;
-        dia.style.rotate = new StyleRotate(new Rotate(45f));
-        dia.pickingMode = PickingMode.Ignore;
-        line.Add(dia);
+        diamond.style.top = -2.5f;
+        diamond.style.width = 6f;
+        diamond.style.height = 6f;
+        diamond.style.rotate = new StyleRotate(new Rotate(45f));
+        diamond.pickingMode = PickingMode.Ignore;
+        line.Add(diamond);
     }
 
     private static VisualElement CreateBadge()

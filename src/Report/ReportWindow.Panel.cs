@@ -386,9 +386,9 @@ namespace ValheimDiscordRelay.Report
         {
             LoadPreferredSize();
 
-            float s = GetScale();
-            float logicalW = Screen.width / s;
-            float logicalH = Screen.height / s;
+            float scale = GetScale();
+            float logicalW = Screen.width / scale;
+            float logicalH = Screen.height / scale;
             _resizing = false;
             _dragging = false;
             // Zero turns off the "grow upwards near the bottom edge" rule in ClampRect while the
@@ -396,7 +396,7 @@ namespace ValheimDiscordRelay.Report
             _lastHeight = 0f;
             // The first clamp settles the size, so centring below uses the final width and height.
             // The second clamp keeps the centred position on screen.
-            ClampRect(s);
+            ClampRect(scale);
 
             if (!_rectPlaced)
             {
@@ -404,17 +404,17 @@ namespace ValheimDiscordRelay.Report
                 _rect.y = (logicalH - _rect.height) * 0.5f;
                 _rectPlaced = true;
             }
-            ClampRect(s);
+            ClampRect(scale);
         }
 
         private void LoadPreferredSize()
         {
-            float w = ReportConfig.WindowWidth != null ? ReportConfig.WindowWidth.Value : 0f;
-            float h = ReportConfig.WindowHeight != null ? ReportConfig.WindowHeight.Value : 0f;
+            float width = ReportConfig.WindowWidth != null ? ReportConfig.WindowWidth.Value : 0f;
+            float height = ReportConfig.WindowHeight != null ? ReportConfig.WindowHeight.Value : 0f;
             // A stored value below 1, which includes the 0 used when the entry is missing, means
             // "use the default size".
-            _prefWidth = w >= 1f ? w : DefaultWidth;
-            _prefHeight = h >= 1f ? h : DefaultHeight;
+            _prefWidth = width >= 1f ? width : DefaultWidth;
+            _prefHeight = height >= 1f ? height : DefaultHeight;
         }
 
         private void SavePreferredSize()
@@ -547,14 +547,14 @@ namespace ValheimDiscordRelay.Report
         /// </summary>
         private static float GetScale()
         {
-            float s = ReportConfig.WindowScale != null ? ReportConfig.WindowScale.Value : 0f;
-            if (s <= 0.01f)
+            float scale = ReportConfig.WindowScale != null ? ReportConfig.WindowScale.Value : 0f;
+            if (scale <= 0.01f)
             {
                 // With no scale set, the scale follows screen height: 1440 px gives 1.33, while
                 // 720 px would give 0.67 and is raised to 0.85.
                 return Mathf.Clamp(Screen.height / 1080f, 0.85f, 2f);
             }
-            return Mathf.Clamp(s, 0.7f, 2f);
+            return Mathf.Clamp(scale, 0.7f, 2f);
         }
 
         private void OnTitlePointerDown(PointerDownEvent evt)
@@ -583,11 +583,11 @@ namespace ValheimDiscordRelay.Report
                 return;
             }
 
-            Vector2 p = evt.position;
+            Vector2 pointer = evt.position;
             // The offset is measured from where the drag started, not from the last event, so
             // rounding does not add up to drift.
-            _rect.x = _dragStartRect.x + (p.x - _dragStartPointer.x);
-            _rect.y = _dragStartRect.y + (p.y - _dragStartPointer.y);
+            _rect.x = _dragStartRect.x + (pointer.x - _dragStartPointer.x);
+            _rect.y = _dragStartRect.y + (pointer.y - _dragStartPointer.y);
             evt.StopPropagation();
         }
 

@@ -70,15 +70,15 @@ namespace ValheimDiscordRelay.Report
                 RegisterCallback<WheelEvent>(OnWheel);
                 // Any size change in viewport, content or track re-clamps the offset and resizes
                 // the thumb.
-                _viewport.RegisterCallback<GeometryChangedEvent>(a => Refresh());
-                Content.RegisterCallback<GeometryChangedEvent>(a => Refresh());
-                _track.RegisterCallback<GeometryChangedEvent>(a => Refresh());
+                _viewport.RegisterCallback<GeometryChangedEvent>(_ => Refresh());
+                Content.RegisterCallback<GeometryChangedEvent>(_ => Refresh());
+                _track.RegisterCallback<GeometryChangedEvent>(_ => Refresh());
                 _track.RegisterCallback<PointerDownEvent>(OnTrackPointerDown);
                 _thumb.RegisterCallback<PointerDownEvent>(OnThumbPointerDown);
                 _thumb.RegisterCallback<PointerMoveEvent>(OnThumbPointerMove);
                 _thumb.RegisterCallback<PointerUpEvent>(OnThumbPointerUp);
                 // Losing capture ends the drag, so later move events are ignored.
-                _thumb.RegisterCallback<PointerCaptureOutEvent>(a => _thumbDown = false);
+                _thumb.RegisterCallback<PointerCaptureOutEvent>(_ => _thumbDown = false);
             }
 
             public float Offset
@@ -191,12 +191,12 @@ namespace ValheimDiscordRelay.Report
                     return;
                 }
 
-                float track_range = _track.layout.height - _thumb.layout.height;
-                float content_range = Content.layout.height - _viewport.layout.height;
+                float trackRange = _track.layout.height - _thumb.layout.height;
+                float contentRange = Content.layout.height - _viewport.layout.height;
                 // Layout is NaN before the first pass. Near-zero ranges would make the ratio blow
                 // up.
-                if (float.IsNaN(track_range) || float.IsNaN(content_range) ||
-                    track_range <= 0.5f || content_range <= 0.5f)
+                if (float.IsNaN(trackRange) || float.IsNaN(contentRange) ||
+                    trackRange <= 0.5f || contentRange <= 0.5f)
                 {
                     if (RuleLog.IsOn())
                     {
@@ -209,7 +209,7 @@ namespace ValheimDiscordRelay.Report
                 float delta = evt.position.y - _downPointerY;
                 // For example, content 1000 and viewport 200 give 800; track 200 and thumb 40 give
                 // 160. A 10px drag then scrolls 50px.
-                Offset = _downOffset + delta * content_range / track_range;
+                Offset = _downOffset + delta * contentRange / trackRange;
                 evt.StopPropagation();
             }
 
@@ -237,12 +237,12 @@ namespace ValheimDiscordRelay.Report
                       $"_viewport={_viewport}, _offset={_offset}");
                 }
 
-                float viewport_height = _viewport.layout.height;
-                float content_height = Content.layout.height;
+                float viewportHeight = _viewport.layout.height;
+                float contentHeight = Content.layout.height;
                 // Before layout, max is unbounded, so an offset set early is not forced to zero.
                 bool known = !float.IsNaN(
-                      viewport_height) && !float.IsNaN(content_height) && viewport_height > 0f;
-                float max = known ? Mathf.Max(0f, content_height - viewport_height) : float.MaxValue;
+                      viewportHeight) && !float.IsNaN(contentHeight) && viewportHeight > 0f;
+                float max = known ? Mathf.Max(0f, contentHeight - viewportHeight) : float.MaxValue;
                 if (_offset > max)
                 {
                     _offset = max;
@@ -262,21 +262,21 @@ namespace ValheimDiscordRelay.Report
                     return;
                 }
 
-                float track_height = _track.layout.height;
-                if (float.IsNaN(track_height) || track_height <= 0f)
+                float trackHeight = _track.layout.height;
+                if (float.IsNaN(trackHeight) || trackHeight <= 0f)
                 {
                     // Before the track is laid out, its height is taken to match the viewport.
-                    track_height = viewport_height;
+                    trackHeight = viewportHeight;
                 }
 
                 // The thumb's share of the track matches the visible share of the content, limited
                 // to 24px up to the full track. Track 200, viewport 200 and content 1000 give 40.
-                float thumb = Mathf.Clamp(track_height * viewport_height / content_height,
-                  MinThumb, track_height);
+                float thumb = Mathf.Clamp(trackHeight * viewportHeight / contentHeight,
+                  MinThumb, trackHeight);
                 _thumb.style.display = DisplayStyle.Flex;
                 _thumb.style.height = thumb;
                 // For example, offset 400 of max 800 places the top at (200-40)*0.5 = 80.
-                _thumb.style.top = (track_height - thumb) * (_offset / max);
+                _thumb.style.top = (trackHeight - thumb) * (_offset / max);
             }
         }
     }
