@@ -157,15 +157,15 @@ namespace ValheimDiscordRelay.Report
             {
                 try
                 {
-                    PropertyInfo p = StyleProperties[kv.Key];
+                    PropertyInfo styleProperty = StyleProperties[kv.Key];
                     // Only the value from before the sheet first touched the property is kept. A
                     // later ApplyTo must not record the sheet's own earlier value, or leaving
                     // :hover would put the hover look back instead of the original.
                     if (!info.Restore.ContainsKey(kv.Key))
                     {
-                        info.Restore[kv.Key] = p.GetValue(element.style, null);
+                        info.Restore[kv.Key] = styleProperty.GetValue(element.style, null);
                     }
-                    p.SetValue(element.style, kv.Value, null);
+                    styleProperty.SetValue(element.style, kv.Value, null);
                     // The name is added only after SetValue succeeds, so a property whose set
                     // failed is never in Applied and is never restored later.
                     info.Applied.Add(kv.Key);
@@ -620,15 +620,15 @@ namespace ValheimDiscordRelay.Report
         private static int CountLines(string text, int upTo)
         {
             if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.CountLines", 2.0, "ReportStyleSheet.CountLines(text=" + text + ", upTo=" + upTo + ")");
-            int n = 0;
+            int count = 0;
             for (int i = 0; i < upTo && i < text.Length; i++)
             {
                 if (text[i] == '\n')
                 {
-                    n++;
+                    count++;
                 }
             }
-            { int r = n; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.CountLines:143", 2.0, "ReportStyleSheet.CountLines: returns " + r + " (line 143)"); return r; }
+            { int r = count; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.CountLines:143", 2.0, "ReportStyleSheet.CountLines: returns " + r + " (line 143)"); return r; }
         }
 
         #endregion
@@ -953,9 +953,9 @@ namespace ValheimDiscordRelay.Report
             // Pseudo-classes may appear only on the last part. ApplyTo therefore tests PseudosHold
             // on Parts[Count - 1] alone, and the handlers on the matched element see every state
             // change that matters.
-            for (int p = 0; p < result.Parts.Count - 1; p++)
+            for (int index = 0; index < result.Parts.Count - 1; index++)
             {
-                if (result.Parts[p].Pseudos.Count > 0)
+                if (result.Parts[index].Pseudos.Count > 0)
                 {
                     problem = "pseudo-classes are only supported on the last part of a selector.";
                     if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.ParseSelector:437", 2.0, "ReportStyleSheet.ParseSelector: returns null (line 437) - inputs (text=" + text + ")"); return null;
@@ -966,14 +966,14 @@ namespace ValheimDiscordRelay.Report
             // parts. For example, "#report .row > Label:hover" = 10000 + 100 + 100 + 1 = 10201,
             // and "*" = 0.
             int specificity = 0;
-            foreach (Compound p in result.Parts)
+            foreach (Compound part in result.Parts)
             {
-                if (p.Id != null)
+                if (part.Id != null)
                 {
                     specificity += 10000;
                 }
-                specificity += (p.Classes.Count + p.Pseudos.Count) * 100;
-                if (p.Type != null)
+                specificity += (part.Classes.Count + part.Pseudos.Count) * 100;
+                if (part.Type != null)
                 {
                     specificity += 1;
                 }
@@ -991,11 +991,11 @@ namespace ValheimDiscordRelay.Report
             Dictionary<string, PropertyInfo> table = new Dictionary<string, PropertyInfo>(StringComparer.Ordinal);
             // The table is keyed by the C# property name, such as "marginTop", and holds readable
             // and writable properties only. MapName turns CSS names into these keys.
-            foreach (PropertyInfo p in typeof(IStyle).GetProperties())
+            foreach (PropertyInfo property in typeof(IStyle).GetProperties())
             {
-                if (p.CanRead && p.CanWrite)
+                if (property.CanRead && property.CanWrite)
                 {
-                    table[p.Name] = p;
+                    table[property.Name] = property;
                 }
             }
             { Dictionary<string, PropertyInfo> r = table; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose("ReportStyleSheet.BuildPropertyTable: returns " + r + " (line 29)"); return r; }
@@ -1283,9 +1283,9 @@ namespace ValheimDiscordRelay.Report
                 }
                 if (parts.Length == 4)
                 {
-                    string a = parts[3];
-                    bool percent = a.EndsWith("%", StringComparison.Ordinal);
-                    if (!TryParseNumber(percent ? a.Substring(0, a.Length - 1) : a, out alpha))
+                    string alphaText = parts[3];
+                    bool percent = alphaText.EndsWith("%", StringComparison.Ordinal);
+                    if (!TryParseNumber(percent ? alphaText.Substring(0, alphaText.Length - 1) : alphaText, out alpha))
                     {
                         if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("ReportStyleSheet.TryParseColor:308", 2.0, "ReportStyleSheet.TryParseColor: returns false (line 308) - inputs (text=" + text + ")"); return false;
                     }
