@@ -198,9 +198,9 @@ namespace ValheimDiscordRelay.Report
         {
             try
             {
-                ZNet server = ZNet.instance;
+                ZNet znet = ZNet.instance;
                 // On a dedicated server nothing runs: no UI, no hotkey and no requests.
-                if (server != null && server.IsDedicated()) { if (RuleLog.IsOn()) ModLog.Every("ReportWindow.Update:345", 2.0, $"ReportWindow.Update: returns (line 345) - when znet != null && znet.IsDedicated(): znet={server}"); return; }
+                if (znet != null && znet.IsDedicated()) { if (RuleLog.IsOn()) ModLog.Every("ReportWindow.Update:345", 2.0, $"ReportWindow.Update: returns (line 345) - when znet != null && znet.IsDedicated(): znet={znet}"); return; }
                 if (_open)
                 {
                     // The window closes itself when it may no longer stay open. In that case it
@@ -245,18 +245,18 @@ namespace ValheimDiscordRelay.Report
             // Names are normalized and compared ignoring case. Names that normalize to null are
             // skipped.
             HashSet<string> fresh = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            string local = string.Empty;
+            string localName = string.Empty;
             try
             {
                 Player player = Player.m_localPlayer;
                 // With no local player, or a name that normalizes to null, the local name is
                 // empty.
-                local = player != null ? ReportStats.NormalizeName(player.GetPlayerName()) ?? string.Empty : string.Empty;
+                localName = player != null ? ReportStats.NormalizeName(player.GetPlayerName()) ?? string.Empty : string.Empty;
 
-                ZNet server = ZNet.instance;
-                if (server != null)
+                ZNet znet = ZNet.instance;
+                if (znet != null)
                 {
-                    foreach (ZNet.PlayerInfo info in server.GetPlayerList())
+                    foreach (ZNet.PlayerInfo info in znet.GetPlayerList())
                     {
                         string name = ReportStats.NormalizeName(info.m_name);
                         if (name != null) fresh.Add(name);
@@ -270,11 +270,11 @@ namespace ValheimDiscordRelay.Report
 
             // The list is only marked dirty when the online set or the local name really changed.
             // Set entries match ignoring case, but the local name must match exactly.
-            if (fresh.SetEquals(_online) && string.Equals(local, _localName, StringComparison.Ordinal)) { if (RuleLog.IsOn()) ModLog.Every("ReportWindow.RefreshPresence:52", 2.0, $"ReportWindow.RefreshPresence: returns (line 52) - when fresh.SetEquals(_online) && string.Equals(localName, _localName, StringCompariso: _online={_online}, localName={local}, _localName={_localName}, StringComparison.Ordinal={StringComparison.Ordinal}"); return; }
+            if (fresh.SetEquals(_online) && string.Equals(localName, _localName, StringComparison.Ordinal)) { if (RuleLog.IsOn()) ModLog.Every("ReportWindow.RefreshPresence:52", 2.0, $"ReportWindow.RefreshPresence: returns (line 52) - when fresh.SetEquals(_online) && string.Equals(localName, _localName, StringCompariso: _online={_online}, localName={localName}, _localName={_localName}, StringComparison.Ordinal={StringComparison.Ordinal}"); return; }
 
             _online.Clear();
             foreach (string name in fresh) _online.Add(name);
-            _localName = local;
+            _localName = localName;
             _listDirty = true;
         }
 
