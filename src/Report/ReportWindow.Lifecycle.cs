@@ -263,7 +263,7 @@ namespace ValheimDiscordRelay.Report
 
             bool rankings = TabIsRankings();
             SetDisplay(_tableHeader, !rankings);     // the ranking lists draw their own header
-            _listHost.style.marginTop = rankings ? 4f : 0f;
+            _listHost.style.marginTop = rankings ? HeaderGap : 0f;
             bool rows;
             string empty = string.Empty;
             if (_data != null)
